@@ -1,0 +1,62 @@
+using System.Runtime.InteropServices;
+
+namespace PmsCollector.Print;
+
+/// <summary>
+/// PDFium P/Invoke bindings for the native <c>pdfium</c> library.
+/// Only the handful of calls we actually use are bound, with primitive argument
+/// types so the surface is straightforward to marshal.
+/// </summary>
+internal static partial class PdfiumNative
+{
+    /// <summary>
+    /// Resolved by the platform's native library search, so a pdfium binary must ship beside the
+    /// executable.
+    /// </summary>
+    private const string Dll = "pdfium";
+
+    /// <summary>
+    /// Render flags are bit masks and can be combined with bitwise OR when passed to
+    /// FPDF_RenderPage.
+    /// </summary>
+    internal const int FPDF_PRINTING = 0x800;
+    internal const int FPDF_ANNOT   = 0x01;
+
+    /// <summary>
+    /// Must run once before any other call here, and FPDF_DestroyLibrary only after every page and
+    /// document is closed.
+    /// </summary>
+    [LibraryImport(Dll)]
+    internal static partial void FPDF_InitLibrary();
+
+    [LibraryImport(Dll)]
+    internal static partial void FPDF_DestroyLibrary();
+
+    /// <summary>
+    /// The buffer must stay pinned and unchanged until FPDF_CloseDocument, because the document
+    /// reads from it rather than copying it.
+    /// </summary>
+    [LibraryImport(Dll)]
+    internal static partial IntPtr FPDF_LoadMemDocument(IntPtr data, int size, IntPtr password);
+
+    [LibraryImport(Dll)]
+    internal static partial int FPDF_GetPageCount(IntPtr document);
+
+    [LibraryImport(Dll)]
+    internal static partial IntPtr FPDF_LoadPage(IntPtr document, int pageIndex);
+
+    [LibraryImport(Dll)]
+    internal static partial double FPDF_GetPageWidth(IntPtr page);
+
+    [LibraryImport(Dll)]
+    internal static partial double FPDF_GetPageHeight(IntPtr page);
+
+    [LibraryImport(Dll)]
+    internal static partial void FPDF_RenderPage(IntPtr dc, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+
+    [LibraryImport(Dll)]
+    internal static partial void FPDF_ClosePage(IntPtr page);
+
+    [LibraryImport(Dll)]
+    internal static partial void FPDF_CloseDocument(IntPtr document);
+}

@@ -1,0 +1,32 @@
+namespace PmsCollector.Vision;
+
+/// <summary>
+/// 画面座標の矩形から輝度バッファを切り出す。
+/// </summary>
+public static class RegionProbe
+{
+    /// <summary>
+    /// 矩形が画面外に少しでもはみ出す、または0未満を含む場合は null を返す。
+    /// 部分切り出しはしない。
+    /// </summary>
+    public static byte[]? Extract(Bitmap screen, Rectangle rect)
+    {
+        // Rectangle.Right and Bottom are exclusive, so a rectangle that ends exactly at the screen
+        // edge is still accepted.
+        if (rect.Left < 0 || rect.Top < 0 || rect.Right > screen.Width || rect.Bottom > screen.Height)
+            return null;
+
+        var pixels = new byte[rect.Width * rect.Height];
+        for (int y = 0; y < rect.Height; y++)
+        {
+            for (int x = 0; x < rect.Width; x++)
+            {
+                // GetPixel is slow per call, so this is only suited to small regions.
+                var c = screen.GetPixel(rect.X + x, rect.Y + y);
+                // 輝度 = 0.299 R + 0.587 G + 0.114 B（整数近似、LumaFrame と同じ）
+                pixels[y * rect.Width + x] = (byte)((c.R * 299 + c.G * 587 + c.B * 114) / 1000);
+            }
+        }
+        return pixels;
+    }
+}

@@ -1,0 +1,33 @@
+using PmsCollector.Core.Recipes;
+
+namespace PmsCollector.Vision;
+
+/// <summary>
+/// Bitmap 左上の領域を輝度バッファに変換して HomeScreenProbe.Measure に渡す。
+/// </summary>
+public static class RenderProbe
+{
+    public static RenderMetric Measure(Bitmap screen)
+    {
+        int sampleW = Math.Min(screen.Width, 200);
+        int sampleH = Math.Min(screen.Height, 260);
+        // A screen smaller than 200x260 sends an empty buffer with the real screen size, so
+        // HomeScreenProbe must handle that case.
+        if (screen.Width < 200 || screen.Height < 260)
+            return HomeScreenProbe.Measure([], screen.Width, screen.Height);
+
+        var luma = new byte[sampleW * sampleH];
+        for (int y = 0; y < sampleH; y++)
+        {
+            int row = y * sampleW;
+            for (int x = 0; x < sampleW; x++)
+            {
+                var c = screen.GetPixel(x, y);
+                // This uses the same integer luma weights as Luma and RegionProbe, so values from
+                // all three paths can be compared.
+                luma[row + x] = (byte)((c.R * 299 + c.G * 587 + c.B * 114) / 1000);
+            }
+        }
+        return HomeScreenProbe.Measure(luma, sampleW, sampleH);
+    }
+}

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using PmsCollector.Core.Pms;
 
 namespace PmsCollector.Core.Gst;
 

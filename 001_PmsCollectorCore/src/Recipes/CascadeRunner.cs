@@ -135,7 +135,7 @@ public sealed class CascadeRunner
                 // advances with the recipe rotation: five consecutive hands reaching for Excel would
                 // read as five consecutive datasets.
                 _phase?.Invoke("burst", FieldPhrases.InProgress(state.Label,
-                    reopening: state.Attempts.Any(a => a.Attempt > 0)));
+                    retrying: state.Attempts.Any(a => a.Attempt > 0)));
                 _detail?.Invoke($"[cascade:{pass}] {state.Key} → {member.Key} ({member.Channel}), up to {attempts} attempt(s)");
                 // Sent before and after each run so the reports table and outcomes are current
                 // both while the PMS is busy and once it has answered.

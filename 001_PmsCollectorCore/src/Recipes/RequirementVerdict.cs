@@ -60,7 +60,7 @@ public static class RequirementVerdict
     /// </summary>
     public static IReadOnlyList<RequirementDef> Unmet(
         IReadOnlyList<RequirementDef> requirements, IReadOnlyList<DatasetOutcome> datasets,
-        IReadOnlySet<string>? armed = null)
+        ISet<string>? armed = null)
     {
         // If a key repeats in the run, the last outcome overwrites earlier ones, so only that last
         // outcome is checked for Satisfies.

@@ -75,7 +75,7 @@ public sealed class PmsClient : IDisposable
 
         // The file stays open until the response arrives, because StreamContent reads from it
         // while sending.
-        await using var stream = File.OpenRead(filePath);
+        using var stream = File.OpenRead(filePath);
         request.Content = new StreamContent(stream);
         request.Content.Headers.ContentType = new MediaTypeHeaderValue(upload.ContentType);
 

@@ -181,7 +181,7 @@ public sealed class UploadPlanner
 
     public static async Task<string> Sha256OfAsync(string path, CancellationToken ct = default)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var digest = await SHA256.HashDataAsync(stream, ct);
         // Hex is lowercased so the digest is always 64 lowercase characters.
         return Convert.ToHexString(digest).ToLowerInvariant();

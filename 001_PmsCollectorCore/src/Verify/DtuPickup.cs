@@ -95,6 +95,6 @@ public static class DtuPickup
             Ok: true,
             Files: kept,
             Rows: cardinalityKnown ? rows : null,
-            Detail: skipped.Count > 0 ? $"{skipped.Count} file(s) failed the DBF check and were left out: {string.Join("; ", skipped)}" : null);
+            Note: skipped.Count > 0 ? $"{skipped.Count} file(s) failed the DBF check and were left out: {string.Join("; ", skipped)}" : null);
     }
 }

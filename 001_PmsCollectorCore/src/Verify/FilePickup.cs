@@ -130,6 +130,6 @@ public static class FilePickup
 
         var detail = "collected from " + dir + (kept.Count > 1 ? $" ({kept.Count} files — MARG writes this export more than once)" : "") +
                      (skipped.Count > 0 ? $"; {skipped.Count} left out: {string.Join("; ", skipped)}" : "");
-        return new PickupResult(Ok: true, Files: kept, Rows: rows, Detail: detail, Names: names);
+        return new PickupResult(Ok: true, Files: kept, Rows: rows, Note: detail, Sources: names);
     }
 }

@@ -132,7 +132,7 @@ public static class GstPickup
             Ok: true,
             Files: [outPath],
             Rows: rows,
-            Detail: notes.Count == 0 ? null : string.Join(" · ", notes));
+            Note: notes.Count == 0 ? null : string.Join(" · ", notes));
     }
 
     /// <summary>Invoice rows across every recipient block and the B2CS summary.</summary>
@@ -266,6 +266,6 @@ public static class GstPickup
             notesOut.Add(crossChecked);
         }
         notesOut.AddRange(notes);
-        return new PickupResult(Ok: true, Files: files, Rows: totalRows, Detail: string.Join(" · ", notesOut));
+        return new PickupResult(Ok: true, Files: files, Rows: totalRows, Note: string.Join(" · ", notesOut));
     }
 }

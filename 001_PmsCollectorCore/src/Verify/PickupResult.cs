@@ -3,8 +3,8 @@ namespace PmsCollector.Core.Verify;
 /// <summary>The pulled screenshots plus what was said when the pickup
 /// finished.</summary>
 public sealed record PickupResult(
-    bool Ok, IReadOnlyList<string> Files, int? Rows, string? Note, string? Failure,
-    string? RefusalStatus, IReadOnlyList<string>? Sources = null)
+    bool Ok, IReadOnlyList<string> Files, int? Rows, string? Note, string? Failure = null,
+    string? RefusalStatus = null, IReadOnlyList<string>? Sources = null)
 {
     /// <summary>
     /// Fail leaves RefusalStatus null, which is what tells it apart from Refuse. Both report Ok

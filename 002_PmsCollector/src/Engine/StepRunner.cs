@@ -457,7 +457,7 @@ public sealed class StepRunner
                                     return new StepOutcome(false,
                                         outcome.Message ?? "MARG refused this export (matched anchor '" + outcome.Anchor + "')",
                                         settle.ElapsedMs, StepVerdict.Fail,
-                                        Status: outcome.Status);
+                                        RefusalStatus: outcome.Status);
 
                                 case "clickRecheck":
                                     // THE ONLY RECOVERY THAT MAY CLICK. Ends the attempt if it fires twice on
@@ -543,7 +543,7 @@ public sealed class StepRunner
         var message = outcome.Message ?? "MARG said \"" + text + "\"";
         return outcome.Then switch
         {
-            "refuse" => new StepOutcome(false, message, settle.ElapsedMs, StepVerdict.Fail, Detail: detail, Status: outcome.Status),
+            "refuse" => new StepOutcome(false, message, settle.ElapsedMs, StepVerdict.Fail, Detail: detail, RefusalStatus: outcome.Status),
             "fail" => new StepOutcome(false, message, settle.ElapsedMs, StepVerdict.Fail, Detail: detail),
             "noData" => new StepOutcome(true, null, settle.ElapsedMs, StepVerdict.NoData, Message: message, Detail: detail),
             "periodEmpty" => new StepOutcome(true, null, settle.ElapsedMs, StepVerdict.PeriodEmpty, Message: message, Detail: detail),

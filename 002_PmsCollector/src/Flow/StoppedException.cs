@@ -12,6 +12,8 @@ namespace PmsCollector.Flow
     /// </summary>
     public sealed class StoppedException : Exception
     {
+        public StoppedException(string by) => By = by;
+
         public string By { get; }
     }
 }

@@ -170,13 +170,13 @@ internal static class UpdateAgent
             return null;
         }
 
-        await using Stream raw = await response.Content.ReadAsStreamAsync();
-        await using Stream wire = gzip ? new GZipStream(raw, CompressionMode.Decompress) : raw;
+        using Stream raw = await response.Content.ReadAsStreamAsync();
+        using Stream wire = gzip ? new GZipStream(raw, CompressionMode.Decompress) : raw;
 
         long bytes = 0;
         using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // FileShare.None keeps anything else from reading a half-written staging file.
-        await using (var file = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
+        using (var file = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
         {
             var buffer = new byte[64 * 1024];
             int read;

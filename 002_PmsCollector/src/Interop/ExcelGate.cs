@@ -195,7 +195,7 @@ public sealed class ExcelGate
                 return new ExcelGate("lifted", result.Rung,
                     "Excel's file block was lifted for MARG's export; it goes back when this run ends.",
                     officeVersion, result.Journal);
-            case LiftOutcome.PolicyBlocked:
+            case LiftOutcome.PolicyManaged:
                 return new ExcelGate("policy", 0,
                     "Excel is here, but its file settings are managed by your IT and block MARG's export — " +
                     "exports that need Excel will say so.", officeVersion, null);

@@ -26,7 +26,7 @@ public static class ExcelReaper
         new(proc.Id, TitleOf(proc), HandleOf(proc), WorkbookWindowsOf(proc.Id));
 
     public static int Reap(Action<string> log, string why,
-                           IReadOnlySet<string>? ourWorkbooks = null)
+                           ISet<string>? ourWorkbooks = null)
     {
         var reaped = 0;
         var ourExports = new List<string>();

@@ -142,7 +142,7 @@ public sealed class InputDriver
         Win32.ClickXY(point.X, point.Y);
     }
 
-    public void SendKeys(string sequence, PackPoint focusPoint, int gapMs)
+    public void SendKeys(string sequence, PackPoint focusPoint, int gapMs = 100)
     {
         RequireForeground("sending keys '" + sequence + "'");
         RequireHitTarget(focusPoint.X, focusPoint.Y, "sending keys '" + sequence + "'");
@@ -172,7 +172,7 @@ public sealed class InputDriver
             var parts = raw.Trim().Split('+');
             var key = ResolveVk(parts[^1]);
             if (parts.Length > 1)
-                Win32.KeyChord(parts[..^1].Select(ResolveVk).ToArray(), key);
+                Win32.KeyChord(parts.Take(parts.Length - 1).Select(ResolveVk).ToArray(), key);
             else
                 Win32.KeyVk(key);
             Thread.Sleep(gapMs);

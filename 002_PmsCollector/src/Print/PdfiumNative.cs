@@ -26,37 +26,37 @@ internal static partial class PdfiumNative
     /// Must run once before any other call here, and FPDF_DestroyLibrary only after every page and
     /// document is closed.
     /// </summary>
-    [LibraryImport(Dll)]
-    internal static partial void FPDF_InitLibrary();
+    [DllImport(Dll)]
+    internal static extern void FPDF_InitLibrary();
 
-    [LibraryImport(Dll)]
-    internal static partial void FPDF_DestroyLibrary();
+    [DllImport(Dll)]
+    internal static extern void FPDF_DestroyLibrary();
 
     /// <summary>
     /// The buffer must stay pinned and unchanged until FPDF_CloseDocument, because the document
     /// reads from it rather than copying it.
     /// </summary>
-    [LibraryImport(Dll)]
-    internal static partial IntPtr FPDF_LoadMemDocument(IntPtr data, int size, IntPtr password);
+    [DllImport(Dll)]
+    internal static extern IntPtr FPDF_LoadMemDocument(IntPtr data, int size, IntPtr password);
 
-    [LibraryImport(Dll)]
-    internal static partial int FPDF_GetPageCount(IntPtr document);
+    [DllImport(Dll)]
+    internal static extern int FPDF_GetPageCount(IntPtr document);
 
-    [LibraryImport(Dll)]
-    internal static partial IntPtr FPDF_LoadPage(IntPtr document, int pageIndex);
+    [DllImport(Dll)]
+    internal static extern IntPtr FPDF_LoadPage(IntPtr document, int pageIndex);
 
-    [LibraryImport(Dll)]
-    internal static partial double FPDF_GetPageWidth(IntPtr page);
+    [DllImport(Dll)]
+    internal static extern double FPDF_GetPageWidth(IntPtr page);
 
-    [LibraryImport(Dll)]
-    internal static partial double FPDF_GetPageHeight(IntPtr page);
+    [DllImport(Dll)]
+    internal static extern double FPDF_GetPageHeight(IntPtr page);
 
-    [LibraryImport(Dll)]
-    internal static partial void FPDF_RenderPage(IntPtr dc, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+    [DllImport(Dll)]
+    internal static extern void FPDF_RenderPage(IntPtr dc, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
 
-    [LibraryImport(Dll)]
-    internal static partial void FPDF_ClosePage(IntPtr page);
+    [DllImport(Dll)]
+    internal static extern void FPDF_ClosePage(IntPtr page);
 
-    [LibraryImport(Dll)]
-    internal static partial void FPDF_CloseDocument(IntPtr document);
+    [DllImport(Dll)]
+    internal static extern void FPDF_CloseDocument(IntPtr document);
 }

@@ -13,9 +13,8 @@ namespace PmsCollector.Print;
 internal sealed partial class WindowsPrinterEnumerator : IPrinterSource
 {
     /// <summary>Driver or queue names of dot-matrix and text-only printers, which take raw payloads.</summary>
-    [GeneratedRegex(@"\b(LX|FX|LQ|DFX)[- ]?\d|dot[ -]?matrix|9[ -]?pin|24[ -]?pin|generic\s*/\s*text",
-        RegexOptions.IgnoreCase)]
-    private static partial Regex DmpPattern();
+    private static readonly Regex DmpRegex = new(@"\b(LX|FX|LQ|DFX)[- ]?\d|dot[ -]?matrix|9[ -]?pin|24[ -]?pin|generic\s*/\s*text",
+        RegexOptions.IgnoreCase);
 
     public AgentReportedPrinter[] Enumerate()
     {
@@ -49,13 +48,13 @@ internal sealed partial class WindowsPrinterEnumerator : IPrinterSource
 
                 // A queue counts as raw when either its driver or its name matches, e.g. a
                 // "Generic / Text Only" driver or a queue named "LX-350".
-                bool raw = DmpPattern().IsMatch(driver) || DmpPattern().IsMatch(name);
+                bool raw = DmpRegex.IsMatch(driver) || DmpRegex.IsMatch(name);
                 results.Add(new AgentReportedPrinter(
                     WinName: name,
                     DriverName: driver,
                     PortName: port,
                     IsDefault: string.Equals(name, defaultName, StringComparison.OrdinalIgnoreCase),
-                    Provenance: raw ? "raw" : "driver",
+                    SuggestedMode: raw ? "raw" : "driver",
                     DefaultPaper: DefaultPaperOf(name)));
             }
         }

@@ -60,7 +60,6 @@ public sealed class MainForm : Form, IFlowInteraction
         _status.SetBounds(20, 52, 584, 40);
         _status.AutoSize = false;
 
-        _codeBox.PlaceholderText = "ABCDE-FGHIJ";
         _codeBox.CharacterCasing = CharacterCasing.Upper;
         _codeBox.Font = new Font(FontFamily.GenericMonospace, 14);
         _codeBox.SetBounds(20, 96, 220, 32);

@@ -39,6 +39,9 @@ public sealed class PrintAgentClient : IDisposable
 
     public void UseCredential(AgentCredential credential) => _credential = credential;
 
+    /// <summary>The enrolled agent, whose printers the loop serves.</summary>
+    public string? AgentId => _credential?.AgentId;
+
     /// <summary>Exchange an enrollment code for a credential.</summary>
     public async Task<AgentEnrollExchangeResponse> EnrollAsync(
         string code, string machineName, string version, CancellationToken ct)

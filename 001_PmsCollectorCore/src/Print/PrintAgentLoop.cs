@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace PmsCollector.Core.Print;
 
 /// <summary>
@@ -36,7 +34,8 @@ public sealed class PrintAgentLoop
 
     public async Task RunAsync(CancellationToken ct)
     {
-        var agentId = AgentIdOf(_client);
+        var agentId = _client.AgentId
+            ?? throw new InvalidOperationException("Print agent has no credential — enroll first.");
         while (true)
         {
             ct.ThrowIfCancellationRequested();
@@ -126,14 +125,4 @@ public sealed class PrintAgentLoop
         _lastLine = line;
         _status(phase, line);
     }
-
-    /// <summary>
-    /// This agent's id, from the credential the client was given. PrintAgentClient keeps the
-    /// credential private, so it is read from its field until the client exposes it.
-    /// </summary>
-    private static string AgentIdOf(PrintAgentClient client) =>
-        (typeof(PrintAgentClient)
-            .GetField("_credential", BindingFlags.Instance | BindingFlags.NonPublic)?
-            .GetValue(client) as AgentCredential)?.AgentId
-        ?? throw new InvalidOperationException("Print agent has no credential — enroll first.");
 }

@@ -1,0 +1,183 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using PmsCollector.Core.Print;
+using Xunit;
+
+namespace PmsCollector.Tests;
+
+public class PrintAgentLoopTests
+{
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+
+    private static async Task<T> Within<T>(Task<T> task)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(Bound)));
+        return await task;
+    }
+
+    private static string Token() =>
+        $$"""{"token":"tok","expiresAt":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds()}}}""";
+
+    private static string Printer(string id, string agentId, bool active) =>
+        $$$"""{"id":"{{{id}}}","label":"Counter {{{id}}}","kind":"agent","payloads":["escpos"],"reach":{"agent":{"agentId":"{{{agentId}}}","winName":"EPSON {{{id}}}","mode":"raw"}},"isActive":{{{(active ? "true" : "false")}}}}""";
+
+    [Fact]
+    public async Task ClaimedJobIsDownloadedExecutedAndTransitionedWithTheOutcomesError()
+    {
+        var transitioned = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        string? claimBody = null;
+        var claims = 0;
+        using var service = new FakeService((path, body) =>
+        {
+            switch (path)
+            {
+                case "/print/agent/token":
+                    return (200, Token());
+                case "/api/print/agent/heartbeat":
+                    return (200, $$"""{"ok":true,"printers":[{{Printer("prn_1", "agt_me", true)}},{{Printer("prn_2", "agt_other", true)}},{{Printer("prn_3", "agt_me", false)}}]}""");
+                case "/api/print/agent/claim":
+                    // The job is handed out once; later rounds find the queue empty.
+                    if (Interlocked.Increment(ref claims) > 1) return (200, """{"jobs":[]}""");
+                    claimBody = body;
+                    return (200, $$"""{"jobs":[{"job":{"id":"job_1","printerId":"prn_1","docType":"receipt","payloadKind":"escpos"},"printer":{{Printer("prn_1", "agt_me", true)}},"payloadUrl":"api/print/agent/jobs/job_1/payload","leaseExpiresAt":1}]}""");
+                case "/api/print/agent/jobs/job_1/payload":
+                    return (200, "ESC@hello");
+                case "/api/print/agent/jobs/job_1/transition":
+                    transitioned.TrySetResult(body);
+                    return (200, """{"job":{"id":"job_1","state":"failed"}}""");
+                default:
+                    return (404, "no route");
+            }
+        });
+        var executor = new RecordingExecutor(PrintOutcome.Failed("connect_failed", "The spooler is not there."));
+        using var cts = new CancellationTokenSource(Bound);
+        var run = new PrintAgentLoop(service.Client("agt_me"), executor, new Printers(null), "1.2.3",
+            (_, _) => { }).RunAsync(cts.Token);
+
+        var transition = JsonDocument.Parse(await Within(transitioned.Task)).RootElement;
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+        Assert.Equal(new[] { "prn_1" }, JsonDocument.Parse(claimBody!).RootElement.GetProperty("printerIds")
+            .EnumerateArray().Select(e => e.GetString()).ToArray());
+        Assert.Equal(("job_1", "ESC@hello"), executor.Executed.Single());
+        Assert.Equal("failed", transition.GetProperty("to").GetString());
+        Assert.Equal("connect_failed", transition.GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("The spooler is not there.", transition.GetProperty("error").GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task FailedEnumerationStillHeartbeatsWithNoPrinters()
+    {
+        var heartbeat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var service = new FakeService((path, body) =>
+        {
+            if (path == "/print/agent/token") return (200, Token());
+            if (path != "/api/print/agent/heartbeat") return (404, "no route");
+            heartbeat.TrySetResult(body);
+            return (200, """{"ok":true,"printers":[]}""");
+        });
+        using var cts = new CancellationTokenSource(Bound);
+        var run = new PrintAgentLoop(service.Client("agt_me"), new RecordingExecutor(PrintOutcome.Sent),
+            new Printers(new InvalidOperationException("winspool.drv is missing")), "1.2.3", (_, _) => { })
+            .RunAsync(cts.Token);
+
+        var beat = JsonDocument.Parse(await Within(heartbeat.Task)).RootElement;
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+        Assert.Equal("1.2.3", beat.GetProperty("version").GetString());
+        Assert.Equal(0, beat.GetProperty("printers").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task UnauthorizedTokenMintEndsTheLoopAsRevoked()
+    {
+        using var service = new FakeService((path, _) => path == "/print/agent/token"
+            ? (401, """{"error":"This agent is unknown or has been disconnected"}""")
+            : (404, "no route"));
+        using var cts = new CancellationTokenSource(Bound);
+
+        await Assert.ThrowsAsync<PrintAgentRevokedException>(() =>
+            new PrintAgentLoop(service.Client("agt_me"), new RecordingExecutor(PrintOutcome.Sent),
+                new Printers(null), "1.2.3", (_, _) => { }).RunAsync(cts.Token));
+    }
+
+    private sealed class RecordingExecutor(PrintOutcome outcome) : IPrintExecutor
+    {
+        public ConcurrentQueue<(string, string)> Executed { get; } = new();
+
+        public Task<PrintOutcome> ExecuteAsync(ClaimedFabricJob job, byte[] payload, CancellationToken ct)
+        {
+            Executed.Enqueue((job.Job.Id, Encoding.UTF8.GetString(payload)));
+            return Task.FromResult(outcome);
+        }
+    }
+
+    /// <summary>One local printer, or the enumeration failing with the given exception.</summary>
+    private sealed class Printers(Exception? failure) : IPrinterSource
+    {
+        public AgentReportedPrinter[] Enumerate() => failure is null
+            ? [new AgentReportedPrinter("EPSON prn_1", "EPSON TM-T82", "USB001", true, "raw", "80mm")]
+            : throw failure;
+    }
+
+    /// <summary>The print-agent API on a loopback HttpListener; answers each (path, body) from a function.</summary>
+    private sealed class FakeService : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly Func<string, string, (int Status, string Body)> _respond;
+        private readonly List<PrintAgentClient> _clients = [];
+        private readonly string _baseUrl;
+
+        public FakeService(Func<string, string, (int Status, string Body)> respond)
+        {
+            _respond = respond;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _baseUrl = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(_baseUrl);
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        public PrintAgentClient Client(string agentId)
+        {
+            var client = new PrintAgentClient(_baseUrl);
+            client.UseCredential(new AgentCredential(agentId, "sec", "loc", "ten", _baseUrl));
+            _clients.Add(client);
+            return client;
+        }
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    body = await reader.ReadToEndAsync();
+                var (status, reply) = _respond(context.Request.Url!.AbsolutePath, body);
+                var bytes = Encoding.UTF8.GetBytes(reply);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var client in _clients) client.Dispose();
+            _listener.Close();
+        }
+    }
+}

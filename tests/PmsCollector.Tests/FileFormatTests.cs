@@ -38,12 +38,36 @@ public sealed class FileFormatTests : IDisposable
         Cat(U16(s.Length), [(byte)(wide ? 1 : 0)], wide ? Encoding.Unicode.GetBytes(s) : Encoding.ASCII.GetBytes(s));
 
     /// <summary>BIFF8 workbook stream: BOF, an SST (one wide entry), the given cells, EOF.</summary>
-    private static byte[] Biff8(params byte[][] cells) => Cat(
-        Rec(0x0809, U16(0x0600), U16(0x0005), new byte[12]),
-        Rec(0x00FC, U32(9), U32(5), Str("Stock as on 31-07-2025", false), Str("Item", true), Str("Qty", false),
-            Str("Paracetamol 500", false), Str("Cetirizine", false)),
-        Cat(cells),
-        Rec(0x000A));
+    private static byte[] Biff8(params byte[][] cells) =>
+        Biff8([("Stock as on 31-07-2025", false), ("Item", true), ("Qty", false), ("Paracetamol 500", false), ("Cetirizine", false)], cells);
+
+    /// <summary>
+    /// The same with an SST of <paramref name="strings"/>, cut as Excel cuts it into records of at
+    /// most 8224 bytes: a string's 3-byte head never splits, and a string whose characters run over
+    /// carries on in a CONTINUE that opens with its own option byte — here always the other width.
+    /// </summary>
+    private static byte[] Biff8((string Text, bool Wide)[] strings, params byte[][] cells)
+    {
+        var sst = new List<byte[]>();
+        var body = new List<byte>(Cat(U32((uint)strings.Length), U32((uint)strings.Length)));
+        void Flush() { sst.Add(Rec(sst.Count == 0 ? 0x00FC : 0x003C, body.ToArray())); body.Clear(); }
+        foreach (var (text, wideAtStart) in strings)
+        {
+            var wide = wideAtStart;
+            if (body.Count + 3 + (wide ? 2 : 1) > 8224) Flush();
+            body.AddRange(Str(text, wide).Take(3));
+            for (var at = 0; ; wide = !wide)
+            {
+                var take = Math.Min(text.Length - at, (8224 - body.Count) / (wide ? 2 : 1));
+                body.AddRange(Str(text.Substring(at, take), wide).Skip(3));
+                if ((at += take) == text.Length) break;
+                Flush();
+                body.Add((byte)(wide ? 0 : 1));
+            }
+        }
+        Flush();
+        return Cat(Rec(0x0809, U16(0x0600), U16(0x0005), new byte[12]), Cat(sst.ToArray()), Cat(cells), Rec(0x000A));
+    }
 
     /// <summary>A title line, then the header Item/Qty, then three item rows.</summary>
     private static byte[] StockSheet() => Biff8(
@@ -66,28 +90,31 @@ public sealed class FileFormatTests : IDisposable
             Rec(0x000A));
     }
 
-    // ---- OLE2 compound file (version 3, 512-byte sectors) ---------------------------------------
+    // ---- OLE2 compound file (version 3, 512-byte sectors; or version 4, 4096-byte sectors) -------
 
     private const uint End = 0xFFFFFFFE, Free = 0xFFFFFFFF;
 
     /// <summary>
     /// One FAT sector, one directory sector, then the stream: in regular sectors when it reaches
-    /// the 4096-byte cutoff, otherwise in the root's mini-stream behind a mini-FAT sector.
+    /// the 4096-byte cutoff, otherwise in the root's mini-stream behind a mini-FAT sector. Sectors
+    /// are 2^<paramref name="shift"/> bytes; shift 12 makes a version-4 file, whose header fills
+    /// the whole first sector.
     /// </summary>
-    private static byte[] Ole2(byte[] stream, string name = "Workbook")
+    private static byte[] Ole2(byte[] stream, string name = "Workbook", int shift = 9)
     {
+        var size = 1 << shift;
         var mini = stream.Length < 4096;
         var data = mini ? Cat(stream, new byte[(64 - stream.Length % 64) % 64]) : stream;
         var dataStart = mini ? 3u : 2u;
-        var dataSectors = (data.Length + 511) / 512;
+        var dataSectors = (data.Length + size - 1) / size;
 
-        var fat = Enumerable.Repeat(Free, 128).ToArray();
+        var fat = Enumerable.Repeat(Free, size / 4).ToArray();
         fat[0] = 0xFFFFFFFD;
         fat[1] = End;
         if (mini) fat[2] = End;
         for (var i = 0; i < dataSectors; i++) fat[dataStart + i] = i == dataSectors - 1 ? End : dataStart + (uint)i + 1;
 
-        var miniFat = Enumerable.Repeat(Free, 128).ToArray();
+        var miniFat = Enumerable.Repeat(Free, size / 4).ToArray();
         var miniSectors = data.Length / 64;
         for (var i = 0; mini && i < miniSectors; i++) miniFat[i] = i == miniSectors - 1 ? End : (uint)i + 1;
 
@@ -107,14 +134,14 @@ public sealed class FileFormatTests : IDisposable
         var directory = Cat(
             Entry("Root Entry", 5, 1, mini ? dataStart : End, mini ? (uint)data.Length : 0),
             Entry(name, 2, Free, mini ? 0 : dataStart, (uint)stream.Length),
-            new byte[256]);
+            new byte[size - 256]);
 
-        var header = new byte[512];
+        var header = new byte[size];
         new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(header, 0);
         U16(0x003E).CopyTo(header, 24);
-        U16(3).CopyTo(header, 26);
+        U16(shift == 12 ? 4 : 3).CopyTo(header, 26);
         U16(0xFFFE).CopyTo(header, 28);
-        U16(9).CopyTo(header, 30);
+        U16(shift).CopyTo(header, 30);
         U16(6).CopyTo(header, 32);
         U32(1).CopyTo(header, 44);          // FAT sectors
         U32(1).CopyTo(header, 48);          // directory start
@@ -129,7 +156,7 @@ public sealed class FileFormatTests : IDisposable
             fat.SelectMany(U32).ToArray(),
             directory,
             mini ? miniFat.SelectMany(U32).ToArray() : [],
-            data, new byte[dataSectors * 512 - data.Length]);
+            data, new byte[dataSectors * size - data.Length]);
     }
 
     // ---- DBF (dBASE III) ----------------------------------------------------------------------
@@ -221,6 +248,34 @@ public sealed class FileFormatTests : IDisposable
         Assert.Equal(new[] { "Item", "Batch", "2024", "1234", "7", "2", "99" }, read.Header);
         Assert.Equal(2, read.DataRows);
         Assert.Equal(7, read.Columns);
+    }
+
+    [Fact]
+    public void Shared_strings_that_run_into_continue_records_read_in_full()
+    {
+        // 900 strings of 8 characters, every fifth wide: the SST fills its 8224 bytes four
+        // characters into "Item 651", whose other four follow in a CONTINUE as wide characters.
+        var strings = Enumerable.Range(0, 900).Select(i => (Text: $"Item {i:D3}", Wide: i % 5 == 0)).ToArray();
+        var header = Enumerable.Range(0, 900).Select(c => LabelSst(0, c, (uint)c)).ToArray();
+        var sheet = Biff8(strings, [.. header,
+            LabelSst(1, 0, 651), Rec(0x0203, Cell(1, 1), BitConverter.GetBytes(12.0)),
+            LabelSst(2, 0, 899), Rec(0x0203, Cell(2, 1), BitConverter.GetBytes(7.0))]);
+
+        var read = XlsFile.Read(Ole2(sheet), out var failure);
+
+        Assert.True(read is not null, failure);
+        Assert.Equal(strings.Select(s => s.Text), read.Header);
+        Assert.Equal(2, read.DataRows);
+    }
+
+    [Fact]
+    public void A_version_4_compound_file_with_4096_byte_sectors_reads()
+    {
+        var read = XlsFile.Read(Ole2(StockSheet(), shift: 12), out var failure);
+
+        Assert.True(read is not null, failure);
+        Assert.Equal(new[] { "Item", "Qty" }, read.Header);
+        Assert.Equal(3, read.DataRows);
     }
 
     [Fact]

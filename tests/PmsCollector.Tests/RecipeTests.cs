@@ -139,18 +139,44 @@ public sealed class RecipeTests : IDisposable
         Assert.Equal(new[] { CascadeRunner.SweepAttempts, CascadeRunner.GrindAttempts }, executor.Attempts);
     }
 
-    /// <summary>Answers each run with the next scripted status; an ok run writes <c>FileName.csv</c>.</summary>
+    [Fact]
+    public void ACascadeWhoseReportExportedAFileYieldsAPromotionCandidate()
+    {
+        var exportFolder = Path.Combine(Path.GetTempPath(), "pms-export-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(exportFolder);
+        _temp.Add(exportFolder);
+        var plan = TrialPlan();
+        var executor = new ScriptedExecutor(ReportStatus.Ok) { ExportFolder = exportFolder };
+
+        var outcome = Assert.Single(new CascadeRunner(executor, () => 0, 60_000).Run(plan).Datasets);
+        var recipe = plan.Registry.Single(r => r.Key == outcome.RecipeKey);
+        var candidate = PromotionCandidate.For(recipe, outcome, "1920x1080", "standard", "1.0.0", "", "", "run-1", DateTimeOffset.Now, exportFolder);
+
+        Assert.NotNull(candidate);
+        Assert.Equal(new[] { "Item", "Qty" }, candidate.Header);
+        Assert.Equal(Path.Combine(exportFolder, PromotionCandidate.FileName), PromotionCandidate.Write(exportFolder, [candidate]));
+        Assert.Contains("\"A.csv\"", File.ReadAllText(Path.Combine(exportFolder, PromotionCandidate.FileName)));
+    }
+
+    /// <summary>
+    /// Answers each run with the next scripted status; an ok run yields <c>FileName.csv</c> by its
+    /// bare name, as the engine does, writing it with a header line into <see cref="ExportFolder"/> when one is set.
+    /// </summary>
     private sealed class ScriptedExecutor(params string[] statuses) : IRecipeExecutor
     {
         private readonly Queue<string> _statuses = new(statuses);
 
         public List<int> Attempts { get; } = [];
 
+        public string? ExportFolder { get; init; }
+
         public RecipeRunResult Run(ReportRecipe recipe, int attempts)
         {
             Attempts.Add(attempts);
             var status = _statuses.Dequeue();
             string[] files = status == ReportStatus.Ok ? [recipe.FileName + ".csv"] : [];
+            if (ExportFolder is not null && files.Length != 0)
+                File.WriteAllText(Path.Combine(ExportFolder, files[0]), "Item,Qty\r\nDolo 650,40\r\n");
 
             return new RecipeRunResult(status, files.Length == 0 ? null : 3, 10, null, files, attempts, Definitive: false);
         }

@@ -16,16 +16,17 @@ public static class PromotionCandidate
     /// <summary>Built from a dataset the run actually verified — an empty or unrecognised header is not a candidate.</summary>
     public static PromotionRecord? For(ReportRecipe recipe, PmsCollector.Core.Upload.DatasetOutcome outcome,
         string resolution, string profile, string collectorVersion, string margTitle,
-        string company, string runId, DateTimeOffset at)
+        string company, string runId, DateTimeOffset at, string exportFolder)
     {
         // Only a successful outcome with at least one file can become a candidate.
         if (outcome.Status != "ok" || outcome.Files.Count == 0) return null;
         // The outcome must belong to this exact recipe key, compared ordinally.
         if (!string.Equals(outcome.RecipeKey, recipe.Key, StringComparison.Ordinal)) return null;
 
-        // Only the first file is inspected; its header is the evidence recorded.
+        // Only the first file is inspected; its header is the evidence recorded. The outcome names
+        // files as they lie in the export folder.
         var file = outcome.Files[0];
-        var header = Upload.HeaderReader.Read(file);
+        var header = Upload.HeaderReader.Read(Path.Combine(exportFolder, file));
         // A file whose header cannot be read or is empty is no evidence of a working route.
         if (header == null || header.Count == 0) return null;
 

@@ -164,9 +164,9 @@ internal static class Ole2
 
     private static byte[]? Sector(byte[] data, int index, int sectorSize)
     {
-        // Sector 0 starts right after the 512-byte header; the offset < 0 check catches an int
-        // overflow from a huge index.
-        var offset = 512 + index * sectorSize;
+        // Sector 0 is the one after the header sector (512 bytes, or the whole first 4096-byte
+        // sector of a version-4 file); the offset < 0 check catches an int overflow from a huge index.
+        var offset = (index + 1) * sectorSize;
         if (offset < 0 || offset + sectorSize > data.Length) return null;
         var result = new byte[sectorSize];
         Array.Copy(data, offset, result, 0, sectorSize);

@@ -212,23 +212,54 @@ public static class XlsFile
         var list = new List<string>();
         var sstAt = records.FindIndex(r => r.Id == SstRec);
         if (sstAt < 0) return list;
-        // SST then its CONTINUE records, read as one body — string runs cross record boundaries.
-        var body = new List<byte>(records[sstAt].Body);
-        for (var i = sstAt + 1; i < records.Count && records[i].Id == Continue; i++) body.AddRange(records[i].Body);
-        var whole = body.ToArray();
+        // SST then its CONTINUE records, read record by record: string runs cross record
+        // boundaries, and a CONTINUE that carries on a string's characters starts with a fresh
+        // option byte saying whether they are one or two bytes each.
+        var bodies = new List<byte[]> { records[sstAt].Body };
+        for (var i = sstAt + 1; i < records.Count && records[i].Id == Continue; i++) bodies.Add(records[i].Body);
         // The SST body needs its 4-byte total count and 4-byte unique count before any strings.
-        if (whole.Length < 8) return list;
+        if (bodies[0].Length < 8) return list;
         // The unique count at offset 4, not the total at 0, is the number of entries to read.
-        var count = (int)BitConverter.ToUInt32(whole, 4);
-        var pos = 8;
+        var count = (int)BitConverter.ToUInt32(bodies[0], 4);
+        int rec = 0, pos = 8;
         for (var i = 0; i < count; i++)
         {
-            var s = UnicodeString(whole, pos, out var consumed);
+            // A boundary between two strings carries no option byte.
+            if (pos >= bodies[rec].Length && ++rec < bodies.Count) pos = 0;
             // A string with no room left for its header ends the table early, leaving later
             // indices out of range.
-            if (consumed == 0) break;
-            list.Add(s);
-            pos += consumed;
+            if (rec >= bodies.Count || pos + 3 > bodies[rec].Length) break;
+            var body = bodies[rec];
+            var chars = BitConverter.ToUInt16(body, pos);
+            var flags = body[pos + 2];
+            pos += 3;
+            var runs = (flags & 0x08) != 0 && pos + 2 <= body.Length ? BitConverter.ToUInt16(body, pos) : 0;
+            if ((flags & 0x08) != 0) pos += 2;
+            var ext = (flags & 0x04) != 0 && pos + 4 <= body.Length ? BitConverter.ToInt32(body, pos) : 0;
+            if ((flags & 0x04) != 0) pos += 4;
+            var wide = (flags & 0x01) != 0;
+            var text = new StringBuilder(chars);
+            while (text.Length < chars)
+            {
+                if (pos >= body.Length)
+                {
+                    if (++rec >= bodies.Count) break;
+                    body = bodies[rec];
+                    wide = body.Length > 0 && (body[0] & 0x01) != 0;
+                    pos = 1;
+                    continue;
+                }
+                var take = Math.Min(chars - text.Length, (body.Length - pos) / (wide ? 2 : 1));
+                // An odd byte left at the end of a record cannot hold a wide character.
+                if (take == 0) break;
+                text.Append(wide ? Encoding.Unicode.GetString(body, pos, take * 2) : Encoding.Latin1.GetString(body, pos, take));
+                pos += take * (wide ? 2 : 1);
+            }
+            list.Add(text.ToString());
+            // Rich-text runs (4 bytes each) and the extended block follow the characters, across
+            // record boundaries as they fall.
+            pos += runs * 4 + ext;
+            while (rec < bodies.Count && pos > bodies[rec].Length) pos -= bodies[rec++].Length;
         }
         return list;
     }
@@ -246,8 +277,6 @@ public static class XlsFile
         // A string cut short by the buffer keeps its available characters; an odd trailing byte of
         // a wide string is dropped.
         if (pos + byteLen > bytes.Length) { byteLen = Math.Max(0, bytes.Length - pos); charCount = (ushort)(widePacked ? byteLen / 2 : byteLen); }
-        // Rich-text runs and extended data are not skipped, so a string carrying them misaligns
-        // the strings after it.
         consumed = 3 + byteLen;
         if (!widePacked) return Encoding.Latin1.GetString(bytes, pos, charCount);
         return Encoding.Unicode.GetString(bytes, pos, charCount * 2);

@@ -224,8 +224,9 @@ public sealed class MainForm : Form, IFlowInteraction
             _status.Text = update.Message;
             _logList.Items.Add($"[{update.Phase}] {update.Message}");
             _logList.TopIndex = _logList.Items.Count - 1;
-            // Continue shows only during the "login" phase; every other update hides it.
-            _continueButton.Visible = update.Phase == "login";
+            // Continue shows only during the "login" phase; every other phase hides it. Detail lines
+            // leave it alone, so a prompt's button outlives the log lines of its wait.
+            if (update.Phase != "detail") _continueButton.Visible = update.Phase == "login";
         });
 
         var flow = FlowFactory.Create(_settings, this, progress).Flow;

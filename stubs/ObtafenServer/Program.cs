@@ -238,6 +238,8 @@ app.MapPost("migrate/pair", (ProfileIn body, HttpContext ctx) =>
     {
         var pair = new Pairing { Nonce = S.NewId(""), ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10) };
         S.Pairings[pair.Nonce] = pair;
+        // The phone reads the nonce from the QR code; a person trying the collector reads it here.
+        app.Logger.LogInformation("pairing {Nonce}: claim it with POST stub/pair/{Nonce}/claim", pair.Nonce, pair.Nonce);
         return Results.Json(new
         {
             nonce = pair.Nonce, url = $"{BaseOf(ctx)}stub/pair/{pair.Nonce}/claim",
@@ -463,6 +465,7 @@ app.MapPost("terminal/login-challenges", (ChallengeIn body, HttpContext ctx) =>
     {
         var c = new Challenge { Id = S.NewId("chl_"), AgentId = agent.AgentId, MachineLabel = body.MachineLabel ?? "", ExpiresAt = S.NowMs + 120_000 };
         S.Challenges[c.Id] = c;
+        app.Logger.LogInformation("sign-in challenge {Id}: approve it with POST stub/login-challenges/{Id}/approve", c.Id, c.Id);
         return Results.Json(new { challenge_id = c.Id, qr_payload = $"{BaseOf(ctx)}stub/login-challenges/{c.Id}/approve", expires_at = c.ExpiresAt });
     }
 });

@@ -186,7 +186,7 @@ public sealed class RecipeTests : IDisposable
         BurstPlanner.Plan(RecipeSet.LoadFor(Corpus(), 1920, 1080, "standard", ["a"])!, officePresent: false);
 
     /// <summary>The corpus shipped beside the collector, found from the test's folder.</summary>
-    private static DiskRecipeSource Shipped()
+    internal static DiskRecipeSource Shipped()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "PmsCollector.sln"))) dir = dir.Parent!;

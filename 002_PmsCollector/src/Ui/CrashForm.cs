@@ -23,7 +23,13 @@ internal sealed class CrashForm : Form
             return;
         }
 
-        var ui = new Thread(() => Run(ex, reportPath)) { Name = "crash-window", IsBackground = false };
+        var ui = new Thread(() =>
+        {
+            // The caller's catch cannot reach this thread; a failure here would end the process
+            // before the person reads anything, and the report file is the fallback.
+            try { Run(ex, reportPath); }
+            catch (Exception) { }
+        }) { Name = "crash-window", IsBackground = false };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         // Waiting keeps the failing thread, and so the process, alive until the person has read it.
@@ -43,7 +49,7 @@ internal sealed class CrashForm : Form
     private CrashForm(Exception ex, string? reportPath)
     {
         Text = "Obtafen — the collector stopped";
-        ClientSize = new Size(560, 250);
+        ClientSize = new Size(560, 270);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
@@ -55,7 +61,7 @@ internal sealed class CrashForm : Form
 
         var heading = new Label
         {
-            Text = "Something went wrong and the collector had to stop.",
+            Text = "The collector had to stop.",
             Font = _heading,
             AutoSize = false,
         };
@@ -78,7 +84,7 @@ internal sealed class CrashForm : Form
             Font = _body,
             AutoSize = false,
         };
-        where.SetBounds(20, 112, 520, 24);
+        where.SetBounds(20, 112, 520, 44);
 
         // A read-only box rather than a label, so the path can be selected and copied.
         var path = new TextBox
@@ -86,13 +92,16 @@ internal sealed class CrashForm : Form
             Text = reportPath ?? CollectorPaths.LaunchLog,
             ReadOnly = true,
             Font = _body,
+            BackColor = Brand.Sunken,
         };
-        path.SetBounds(20, 140, 520, 28);
+        path.SetBounds(20, 160, 520, 28);
 
         var close = new Button { Text = "Close", DialogResult = DialogResult.OK };
-        close.SetBounds(440, 196, 100, 32);
+        close.SetBounds(440, 218, 100, 32);
         AcceptButton = close;
         CancelButton = close;
+        // Focus on Close rather than the path, so nothing opens pre-selected.
+        Shown += (_, _) => close.Select();
 
         Controls.AddRange(new Control[] { heading, what, where, path, close });
     }

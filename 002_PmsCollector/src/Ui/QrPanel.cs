@@ -59,23 +59,25 @@ internal sealed class QrPanel : BrandCanvas
 
     private static Bitmap ToBitmap(QrImage image)
     {
-        var bitmap = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        // 32-bit ARGB: a 24-bit bitmap draws blank through Mono's double buffer.
+        var bitmap = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         var data = bitmap.LockBits(new Rectangle(0, 0, image.Width, image.Height),
-            System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
         {
             for (var y = 0; y < image.Height; y++)
             {
-                // Copied row by row because Stride can be wider than Width × 3; one bulk copy
+                // Copied row by row because Stride can be wider than Width × 4; one bulk copy
                 // would skew every row after the first.
-                var row = new byte[image.Width * 3];
+                var row = new byte[image.Width * 4];
                 var src = y * image.Width * 3;
                 for (var x = 0; x < image.Width; x++)
                 {
-                    // Bitmap stores BGR, while the renderer works in plain RGB.
-                    row[x * 3] = image.Rgb[src + x * 3 + 2];
-                    row[x * 3 + 1] = image.Rgb[src + x * 3 + 1];
-                    row[x * 3 + 2] = image.Rgb[src + x * 3];
+                    // Bitmap stores BGRA, while the renderer works in plain RGB.
+                    row[x * 4] = image.Rgb[src + x * 3 + 2];
+                    row[x * 4 + 1] = image.Rgb[src + x * 3 + 1];
+                    row[x * 4 + 2] = image.Rgb[src + x * 3];
+                    row[x * 4 + 3] = 255;
                 }
                 System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
             }

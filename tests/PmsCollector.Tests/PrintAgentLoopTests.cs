@@ -69,6 +69,25 @@ public class PrintAgentLoopTests
         Assert.Equal("The spooler is not there.", transition.GetProperty("error").GetProperty("message").GetString());
     }
 
+    /// <summary>
+    /// RAW kinds go to the spooler and PDF through pdfium; neither reaches a printer named
+    /// "EPSON prn_1", so no byte is written and the job fails to connect. Any other kind is refused.
+    /// </summary>
+    [Theory]
+    [InlineData("escpos", "connect_failed")]
+    [InlineData("pdf", "connect_failed")]
+    [InlineData("zpl", "dispatch_failed")]
+    public async Task WindowsExecutorDispatchesByPayloadKind(string kind, string code)
+    {
+        var claimed = JsonSerializer.Deserialize<ClaimedFabricJob>(
+            $$"""{"job":{"id":"job_1","docType":"receipt","payloadKind":"{{kind}}"},"printer":{{Printer("prn_1", "agt_me", true)}},"payloadUrl":"x","leaseExpiresAt":1}""",
+            new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+
+        var outcome = await new PmsCollector.Print.WindowsPrintExecutor().ExecuteAsync(claimed, [0x1B, 0x40], CancellationToken.None);
+
+        Assert.Equal(("failed", code), (outcome.State, outcome.Code));
+    }
+
     [Fact]
     public async Task FailedEnumerationStillHeartbeatsWithNoPrinters()
     {

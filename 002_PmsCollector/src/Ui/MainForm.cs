@@ -129,6 +129,8 @@ public sealed class MainForm : Form, IFlowInteraction
                 _printStatus.Text = message;
                 _logList.Items.Add($"[print] {message}");
                 _logList.TopIndex = _logList.Items.Count - 1;
+                // A revoked agent's credential is gone: the button offers enrolment again.
+                if (!_printModule.IsEnrolled) _printButton.Text = "Enable shop printing";
             });
         });
 
@@ -155,7 +157,9 @@ public sealed class MainForm : Form, IFlowInteraction
         if (_printModule.IsEnrolled)
         {
             _printButton.Text = "Pause printing";
-            _printModule.Start();
+            // Started once the window has a handle: the module's status lines reach the form
+            // through BeginInvoke.
+            Load += (_, _) => _printModule.Start();
         }
         else
         {

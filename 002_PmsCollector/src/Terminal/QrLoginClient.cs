@@ -56,7 +56,7 @@ internal sealed class QrLoginClient : IDisposable
     /// running loop — one terminal has one QR on screen.
     /// </summary>
     /// <exception cref="TerminalNotEnrolledException">No credential, or the cloud rejected it.</exception>
-    /// <exception cref="PrintAgentHttpException">The mint failed upstream.</exception>
+    /// <exception cref="PrintAgentApiException">The mint failed upstream.</exception>
     public async Task<TerminalLoginChallengeResponse> StartAsync(string machineLabel, CancellationToken ct)
     {
         // The credential is read on every start, so a terminal re-enrolled under another agent id
@@ -67,7 +67,9 @@ internal sealed class QrLoginClient : IDisposable
 
         // The mint runs outside the gate; only once it succeeds does the previous loop get
         // cancelled, so a failed mint leaves the old QR and its loop untouched.
-        var challenge = await client.MintTerminalLoginChallengeAsync(new TerminalLoginChallengeRequest(machineLabel), ct);
+        TerminalLoginChallengeResponse challenge;
+        try { challenge = await client.MintTerminalLoginChallengeAsync(new TerminalLoginChallengeRequest(machineLabel), ct); }
+        catch (PrintAgentRevokedException ex) { throw new TerminalNotEnrolledException(ex.Message); }
 
         CancellationTokenSource cts;
         lock (_gate)

@@ -216,13 +216,15 @@ internal sealed class TerminalWindow : Form
         {
             // The whole browser is gone, not just one page: rebuild the view and navigate again.
             _status("Terminal display restarting…");
-            BeginInvoke(async () =>
+            // An Action, not a Func<Task>: a failure in it must reach the crash handler, not be lost
+            // in a task nobody awaits.
+            BeginInvoke(new Action(async () =>
             {
                 TearDownWebView();
                 // Rebuilds a new control on the shared environment; if that environment task
                 // faulted, GetEnvironmentAsync creates a new one.
                 await InitializeWebViewAsync();
-            });
+            }));
         }
         else
         {

@@ -1,0 +1,318 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using PmsCollector.Core.Print;
+using PmsCollector.Terminal;
+using Xunit;
+
+namespace PmsCollector.Tests;
+
+/// <summary>
+/// The terminal page's bridge commands, called the way TerminalBridgeHost dispatches a message
+/// (envelope JSON in, reply envelope JSON out), wired as TerminalModule wires them, with the
+/// print-agent API on a loopback listener.
+/// </summary>
+public sealed class TerminalBridgeTests : IDisposable
+{
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+    private static readonly long LocationExp = DateTimeOffset.UtcNow.AddHours(8).ToUnixTimeSeconds();
+    private static readonly long AuthExp = LocationExp + 3600;
+
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "term-bridge-" + Guid.NewGuid().ToString("N"));
+    private readonly AgentCredentialStore _credentials;
+    private readonly TerminalSessionStore _sessions;
+    private readonly List<QrLoginClient> _owned = [];
+
+    public TerminalBridgeTests()
+    {
+        _credentials = new AgentCredentialStore(Path.Combine(_root, "agent"));
+        _sessions = new TerminalSessionStore(Path.Combine(_root, "sessions"));
+    }
+
+    public void Dispose()
+    {
+        foreach (var owned in _owned) owned.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public async Task ApprovedSignInIsSavedAndPollAnswersApprovedWithItsTokens()
+    {
+        var approved = false;
+        string? label = null;
+        using var service = new FakeService((path, body) =>
+        {
+            if (path == "/terminal/login-challenges") label = JsonDocument.Parse(body).RootElement.GetProperty("machine_label").GetString();
+            return path == "/terminal/login-challenges/chl_1/claim"
+                ? (200, approved ? Approved("usr_1", withLocationToken: true) : """{"state":"pending"}""")
+                : null;
+        });
+        var commands = Commands(service);
+        var signedIn = new TaskCompletionSource<QrLoginSignedIn>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _qrLogin!.SignedIn += s => signedIn.TrySetResult(s);
+
+        var start = Ok(await Call(commands, "session.qrLogin.start"));
+        Assert.Equal(("chl_1", "obtafen://login/chl_1", Environment.MachineName),
+            (start.GetProperty("challengeId").GetString(), start.GetProperty("qrPayload").GetString(), label));
+        var pending = Ok(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}"""));
+        Assert.Equal(("pending", service.ChallengeExpiresAt), (pending.GetProperty("state").GetString(), pending.GetProperty("expiresAt").GetInt64()));
+
+        approved = true;    // the phone scans and the service approves
+        var poll = await PollUntilSettled(commands, "chl_1");
+
+        Assert.Equal("approved", poll.GetProperty("state").GetString());
+        var tokens = poll.GetProperty("session");
+        Assert.Equal(("usr_1", Jwt(AuthExp), Jwt(LocationExp)),
+            (tokens.GetProperty("userId").GetString(), tokens.GetProperty("authToken").GetString(), tokens.GetProperty("locationToken").GetString()));
+        Assert.Equal(LocationExp * 1000, tokens.GetProperty("expiresAt").GetInt64());    // the sooner-dying token's exp
+        Assert.Contains("\"location_id\":\"loc_1\"", tokens.GetProperty("selectJson").GetString());
+        var saved = _sessions.Load("usr_1");
+        Assert.Equal(("tss_1", "ada@example.com", LocationExp * 1000), (saved?.SessionId, saved?.Email, saved?.ExpiresAt));
+        var announced = await Within(signedIn.Task);
+        Assert.Equal(("chl_1", "usr_1"), (announced.ChallengeId, announced.Session.UserId));
+    }
+
+    /// <summary>How the claim loop settles each answer the service can give.</summary>
+    [Theory]
+    [InlineData("claim_404", "expired", null)]
+    [InlineData("claim_403", "failed", "forbidden")]
+    [InlineData("revoked_mid_loop", "failed", "disconnected")]
+    [InlineData("no_location_token", "failed", "location token")]
+    [InlineData("transient_500_then_approved", "approved", null)]
+    public async Task ClaimLoopSettlesEachServiceAnswer(string scenario, string state, string? message)
+    {
+        var claims = 0;
+        var tokens = 0;
+        using var service = new FakeService((path, _) =>
+        {
+            if (path == "/print/agent/token" && scenario == "revoked_mid_loop" && Interlocked.Increment(ref tokens) > 1)
+                return (401, """{"error":"This agent is unknown or has been disconnected"}""");
+            if (path != "/terminal/login-challenges/chl_1/claim") return null;
+            return (scenario, Interlocked.Increment(ref claims)) switch
+            {
+                ("claim_404", _) => (404, """{"error":"No such sign-in, or it has expired"}"""),
+                ("claim_403", _) => (403, """{"error":"This sign-in belongs to another terminal"}"""),
+                ("revoked_mid_loop", _) => (401, """{"error":"token rejected"}"""),
+                ("no_location_token", _) => (200, Approved("usr_1", withLocationToken: false)),
+                (_, 1) => (500, "upstream hiccup"),
+                _ => (200, Approved("usr_1", withLocationToken: true)),
+            };
+        });
+        var commands = Commands(service);
+        var failed = new TaskCompletionSource<QrLoginFailed>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _qrLogin!.Failed += f => failed.TrySetResult(f);
+        Ok(await Call(commands, "session.qrLogin.start"));
+
+        var poll = await PollUntilSettled(commands, "chl_1");
+
+        Assert.Equal(state, poll.GetProperty("state").GetString());
+        if (message is not null) Assert.Contains(message, poll.GetProperty("message").GetString());
+        Assert.Equal(state == "approved" ? 1 : 0, _sessions.List().Count);
+        if (state != "approved")
+            Assert.Equal(state == "expired" ? "expired" : scenario == "revoked_mid_loop" ? "revoked" : "error",
+                (await Within(failed.Task)).Reason);
+    }
+
+    [Fact]
+    public async Task SavedSessionsAreListedActivatedAndCleared()
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        _sessions.Save(Record("usr_old", savedAt: now - 2000, expiresAt: now + 3_600_000));
+        _sessions.Save(Record("usr_new", savedAt: now - 1000, expiresAt: now + 3_600_000));
+        _sessions.Save(Record("usr_lapsed", savedAt: now - 500, expiresAt: now - 1));
+        var outside = Path.Combine(_root, "outside.bin");
+        File.WriteAllText(outside, "not a session");
+        var commands = Commands(null);
+
+        var listed = Ok(await Call(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray().ToArray();
+        Assert.Equal(new[] { "usr_new", "usr_old" }, listed.Select(s => s.GetProperty("userId").GetString()).ToArray());
+        Assert.All(listed, s => Assert.False(s.TryGetProperty("authToken", out _)));    // display only, no tokens
+
+        var active = Ok(await Call(commands, "session.activate", """{"userId":"usr_old"}"""));
+        Assert.Equal(("auth-usr_old", "loc-usr_old", """{"location_id":"loc_1"}"""),
+            (active.GetProperty("authToken").GetString(), active.GetProperty("locationToken").GetString(), active.GetProperty("selectJson").GetString()));
+        Assert.Equal("not_found", ErrorCode(await Call(commands, "session.activate", """{"userId":"usr_lapsed"}""")));
+
+        // An id that would be a path names no file, so nothing outside the store is touched.
+        Assert.Equal(0, Ok(await Call(commands, "session.clear", """{"userId":"../outside"}""")).GetProperty("cleared").GetInt32());
+        Assert.True(File.Exists(outside));
+        Assert.Equal(1, Ok(await Call(commands, "session.clear", """{"userId":"usr_new"}""")).GetProperty("cleared").GetInt32());
+        Assert.Equal(1, Ok(await Call(commands, "session.clear")).GetProperty("cleared").GetInt32());
+        Assert.Empty(Ok(await Call(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task BadCallsAnswerWithTheirErrorCodes()
+    {
+        var unenrolled = Commands(null);
+        Assert.Equal("unknown_command", ErrorCode(await Call(unenrolled, "session.qrLogin.cancel")));
+        Assert.Equal("invalid_payload", ErrorCode(await Call(unenrolled, "session.activate", """{"userId":7}""")));
+        Assert.Equal("not_enrolled", ErrorCode(await Call(unenrolled, "session.qrLogin.start")));
+
+        // A second start supersedes the first QR: its id is no longer known.
+        using var service = new FakeService((path, _) => path.EndsWith("/claim") ? (200, """{"state":"pending"}""") : null);
+        var commands = Commands(service);
+        Ok(await Call(commands, "session.qrLogin.start"));
+        Assert.Equal("chl_2", Ok(await Call(commands, "session.qrLogin.start")).GetProperty("challengeId").GetString());
+        Assert.Equal("not_found", ErrorCode(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}""")));
+        Assert.Equal("pending", Ok(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_2"}""")).GetProperty("state").GetString());
+    }
+
+    /// <summary>QrLoginClient.StartAsync documents TerminalNotEnrolledException for "no credential, or the cloud rejected it".</summary>
+    [Fact]
+    public async Task ACredentialTheCloudRejectsAnswersNotEnrolled()
+    {
+        using var service = new FakeService((path, _) => path == "/print/agent/token"
+            ? (401, """{"error":"This agent is unknown or has been disconnected"}""")
+            : null);
+        Assert.Equal("not_enrolled", ErrorCode(await Call(Commands(service), "session.qrLogin.start")));
+    }
+
+    // -- the host's dispatch, and the module's wiring -------------------------------------------
+
+    private QrLoginClient? _qrLogin;
+
+    /// <summary>As TerminalModule builds them; enrolled with the service when there is one.</summary>
+    private TerminalBridgeCommands Commands(FakeService? service)
+    {
+        if (service is not null) _credentials.Save(new AgentCredential("agt_me", "sec", "loc_1", "ten_1", service.BaseUrl));
+        _qrLogin = new QrLoginClient(_credentials.Load, _sessions);
+        _owned.Add(_qrLogin);
+        return new TerminalBridgeCommands(_credentials, _sessions, _qrLogin, new NoPrinters());
+    }
+
+    /// <summary>TerminalBridgeHost.OnWebMessageReceived without the WebView2 ends.</summary>
+    private static async Task<JsonElement> Call(TerminalBridgeCommands commands, string cmd, string payload = "{}")
+    {
+        var call = JsonSerializer.Deserialize<BridgeCallWire>(
+            $$"""{"kind":"call","id":"c1","cmd":"{{cmd}}","payload":{{payload}}}""", BridgeJson.Options)!;
+        object reply;
+        if (!commands.TryGetHandler(call.Cmd, out var handler))
+            reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire("unknown_command", $"'{call.Cmd}' is not a bridge command."));
+        else
+        {
+            try { reply = new BridgeReplyOkWire(call.Id, await handler(call.Payload, CancellationToken.None)); }
+            catch (BridgeCommandException ex) { reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire(ex.Code, ex.Message)); }
+            catch (Exception ex) { reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire("host_error", ex.Message)); }
+        }
+        var wire = JsonDocument.Parse(JsonSerializer.Serialize(reply, BridgeJson.Options)).RootElement;
+        Assert.Equal(("reply", "c1"), (wire.GetProperty("kind").GetString(), wire.GetProperty("id").GetString()));
+        return wire;
+    }
+
+    private static async Task<T> Within<T>(Task<T> task)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(Bound)));
+        return await task;
+    }
+
+    private static JsonElement Ok(JsonElement reply)
+    {
+        Assert.True(reply.GetProperty("status").GetString() == "ok", reply.GetRawText());
+        return reply.GetProperty("result");
+    }
+
+    private static string? ErrorCode(JsonElement reply)
+    {
+        Assert.True(reply.GetProperty("status").GetString() == "error", reply.GetRawText());
+        return reply.GetProperty("error").GetProperty("code").GetString();
+    }
+
+    /// <summary>Polls as the page does until the challenge leaves pending.</summary>
+    private static async Task<JsonElement> PollUntilSettled(TerminalBridgeCommands commands, string challengeId)
+    {
+        var deadline = DateTime.UtcNow + Bound;
+        while (true)
+        {
+            var result = Ok(await Call(commands, "session.qrLogin.poll", $$"""{"challengeId":"{{challengeId}}"}"""));
+            if (result.GetProperty("state").GetString() != "pending") return result;
+            Assert.True(DateTime.UtcNow < deadline, "the challenge never settled");
+            await Task.Delay(100);
+        }
+    }
+
+    private static string Jwt(long exp)
+    {
+        static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return B64("{\"alg\":\"HS256\"}") + "." + B64($"{{\"sub\":\"usr_1\",\"exp\":{exp}}}") + ".sig";
+    }
+
+    private static string Approved(string userId, bool withLocationToken) =>
+        $$"""{"state":"approved","bundle":{"auth_token":"{{Jwt(AuthExp)}}","session_id":"tss_1","user":{"id":"{{userId}}","email":"ada@example.com","full_name":"Ada L"},"select":"""
+        + (withLocationToken ? $$"""{"location_token":"{{Jwt(LocationExp)}}",""" : "{") + "\"location_id\":\"loc_1\"}}}";
+
+    private static TerminalSessionRecord Record(string userId, long savedAt, long expiresAt) =>
+        new(userId, userId + "@example.com", "User " + userId, "tss_" + userId, "auth-" + userId, "loc-" + userId,
+            """{"location_id":"loc_1"}""", savedAt, expiresAt);
+
+    private sealed class NoPrinters : IPrinterSource
+    {
+        public AgentReportedPrinter[] Enumerate() => [];
+    }
+
+    /// <summary>
+    /// The print-agent API on a loopback HttpListener: <c>respond</c> answers each (path, body) first;
+    /// where it gives null, the token mint and the challenge mint (chl_1, chl_2, …) answer. The
+    /// terminal routes demand the minted bearer.
+    /// </summary>
+    private sealed class FakeService : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly Func<string, string, (int, string)?> _respond;
+        private int _minted;
+
+        public FakeService(Func<string, string, (int, string)?> respond)
+        {
+            _respond = respond;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(BaseUrl);
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        public string BaseUrl { get; }
+
+        public long ChallengeExpiresAt { get; } = DateTimeOffset.UtcNow.AddMinutes(2).ToUnixTimeMilliseconds();
+
+        private (int, string) Answer(string path, string body, string? bearer)
+        {
+            if (path.StartsWith("/terminal/") && bearer != "Bearer tok") return (401, """{"error":"no agent token"}""");
+            if (_respond(path, body) is { } answer) return answer;
+            if (path == "/print/agent/token")
+                return (200, $$"""{"token":"tok","expiresAt":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds()}}}""");
+            if (path == "/terminal/login-challenges")
+            {
+                var id = $"chl_{Interlocked.Increment(ref _minted)}";
+                return (200, $$"""{"challenge_id":"{{id}}","qr_payload":"obtafen://login/{{id}}","expires_at":{{ChallengeExpiresAt}}}""");
+            }
+            return (404, "no route");
+        }
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    body = await reader.ReadToEndAsync();
+                var (status, reply) = Answer(context.Request.Url!.AbsolutePath, body, context.Request.Headers["Authorization"]);
+                var bytes = Encoding.UTF8.GetBytes(reply);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}

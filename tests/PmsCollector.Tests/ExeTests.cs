@@ -120,7 +120,8 @@ public sealed class RunStateExeTests : IDisposable
         inbox.Offer(null);
         inbox.Offer([Stop("s1")]);
         inbox.Offer([Stop("s1")]);               // the same poll answered again
-        Assert.Empty(inbox.DrainAcks());
+        inbox.Offer([Stop("s9")]);               // a second stop while one is held
+        Assert.Equal(["s9"], inbox.DrainAcks());
         Assert.True(inbox.TryTakeStop());
         Assert.False(inbox.TryTakeStop());
         Assert.Equal(["s1"], inbox.DrainAcks());

@@ -44,8 +44,9 @@ internal sealed class CommandInbox
                 else if (c.Kind == "stop")
                 {
                     // A session stops once, and a stop that arrives before the sampler has
-                    // looked is remembered until it is taken.
+                    // looked is remembered until it is taken; a second one is only acknowledged.
                     if (_pendingStop is null) _pendingStop = c;
+                    else _acks.Add(c.Id);
                 }
                 else _acks.Add(c.Id);
             }

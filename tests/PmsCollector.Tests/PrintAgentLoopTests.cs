@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using PmsCollector.Core.Print;
@@ -145,58 +143,23 @@ public class PrintAgentLoopTests
     }
 
     /// <summary>The print-agent API on a loopback HttpListener; answers each (path, body) from a function.</summary>
-    private sealed class FakeService : IDisposable
+    private sealed class FakeService(Func<string, string, (int Status, string Body)> respond) : IDisposable
     {
-        private readonly HttpListener _listener = new();
-        private readonly Func<string, string, (int Status, string Body)> _respond;
+        private readonly LoopbackService _service = new((request, body) => respond(request.Url!.AbsolutePath, Encoding.UTF8.GetString(body)));
         private readonly List<PrintAgentClient> _clients = [];
-        private readonly string _baseUrl;
-
-        public FakeService(Func<string, string, (int Status, string Body)> respond)
-        {
-            _respond = respond;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _baseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(_baseUrl);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
 
         public PrintAgentClient Client(string agentId)
         {
-            var client = new PrintAgentClient(_baseUrl);
-            client.UseCredential(new AgentCredential(agentId, "sec", "loc", "ten", _baseUrl));
+            var client = new PrintAgentClient(_service.BaseUrl);
+            client.UseCredential(new AgentCredential(agentId, "sec", "loc", "ten", _service.BaseUrl));
             _clients.Add(client);
             return client;
-        }
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    body = await reader.ReadToEndAsync();
-                var (status, reply) = _respond(context.Request.Url!.AbsolutePath, body);
-                var bytes = Encoding.UTF8.GetBytes(reply);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
         }
 
         public void Dispose()
         {
             foreach (var client in _clients) client.Dispose();
-            _listener.Close();
+            _service.Dispose();
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using PmsCollector.Core.Print;
@@ -258,24 +256,18 @@ public sealed class TerminalBridgeTests : IDisposable
     /// </summary>
     private sealed class FakeService : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LoopbackService _service;
         private readonly Func<string, string, (int, string)?> _respond;
         private int _minted;
 
         public FakeService(Func<string, string, (int, string)?> respond)
         {
             _respond = respond;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
+            _service = new((request, body) =>
+                Answer(request.Url!.AbsolutePath, Encoding.UTF8.GetString(body), request.Headers["Authorization"]));
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl => _service.BaseUrl;
 
         public long ChallengeExpiresAt { get; } = DateTimeOffset.UtcNow.AddMinutes(2).ToUnixTimeMilliseconds();
 
@@ -293,26 +285,6 @@ public sealed class TerminalBridgeTests : IDisposable
             return (404, "no route");
         }
 
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    body = await reader.ReadToEndAsync();
-                var (status, reply) = Answer(context.Request.Url!.AbsolutePath, body, context.Request.Headers["Authorization"]);
-                var bytes = Encoding.UTF8.GetBytes(reply);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _service.Dispose();
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -23,8 +22,8 @@ public sealed class UploadPlannerTests : IDisposable
     private static readonly CollectorInfo Collector = new("1.0.0", "Linux", "1920x1080", "9.2", @"C:\MARG");
     private static readonly RunCredential Code = new RunCredential.Typed("PIA-ABCD-1234");
 
-    private readonly HttpListener _listener = new();
-    private readonly int _api = FreePort(), _bucket = FreePort();
+    private readonly LoopbackService _service;
+    private readonly int _api = LoopbackService.FreePort(), _bucket = LoopbackService.FreePort();
     private readonly List<Seen> _seen = [];
     private readonly string _root = Path.Combine(Path.GetTempPath(), "upl-" + Guid.NewGuid().ToString("N"));
     private readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
@@ -33,48 +32,22 @@ public sealed class UploadPlannerTests : IDisposable
     public UploadPlannerTests()
     {
         Directory.CreateDirectory(_root);
-        _listener.Prefixes.Add($"http://127.0.0.1:{_api}/");
-        _listener.Prefixes.Add($"http://127.0.0.1:{_bucket}/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _service = new(Serve, _api, _bucket);
     }
 
     public void Dispose()
     {
-        _listener.Close();
+        _service.Dispose();
         _timeout.Dispose();
         Directory.Delete(_root, recursive: true);
     }
 
-    private static int FreePort()
+    private (int, string) Serve(HttpListenerRequest request, byte[] body)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            using var body = new MemoryStream();
-            await context.Request.InputStream.CopyToAsync(body);
-            var seen = new Seen(context.Request.HttpMethod, context.Request.Url!.AbsolutePath, context.Request.Url.Port,
-                context.Request.Headers["Authorization"], context.Request.ContentType, body.ToArray());
-            lock (_seen) _seen.Add(seen);
-            var (status, json) = _override(seen) ?? Answer(seen);
-            var bytes = Encoding.UTF8.GetBytes(json);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }
+        var seen = new Seen(request.HttpMethod, request.Url!.AbsolutePath, request.Url.Port,
+            request.Headers["Authorization"], request.ContentType, body);
+        lock (_seen) _seen.Add(seen);
+        return _override(seen) ?? Answer(seen);
     }
 
     /// <summary>The service as it behaves when all is well.</summary>

@@ -119,7 +119,7 @@ public sealed class MainForm : Form, IFlowInteraction
         _printStatus.Text = "Shop printing is off.";
 
         _printButton.SetBounds(452, 390, 152, 26);
-        _printButton.Click += async (_, _) => await TogglePrintingAsync();
+        _printButton.Click += async (_, _) => await TogglePrintingAsync(this, _printModule, _printButton, _printStatus);
 
         _printModule = new PrintAgentModule(_settings.PlatformBaseUrl, message =>
         {
@@ -167,44 +167,45 @@ public sealed class MainForm : Form, IFlowInteraction
         }
     }
 
-    private async Task TogglePrintingAsync()
+    /// <summary>The shop-printing button's click, shared with <see cref="FieldMainForm"/>.</summary>
+    internal static async Task TogglePrintingAsync(Form owner, PrintAgentModule printModule, Button printButton, Label printStatus)
     {
         // A running module is only paused; enrollment is kept, so the button offers Resume rather
         // than a new code.
-        if (_printModule.IsRunning)
+        if (printModule.IsRunning)
         {
-            _printModule.Stop();
-            _printButton.Text = _printModule.IsEnrolled ? "Resume printing" : "Enable shop printing";
-            _printStatus.Text = "Shop printing paused.";
+            printModule.Stop();
+            printButton.Text = printModule.IsEnrolled ? "Resume printing" : "Enable shop printing";
+            printStatus.Text = "Shop printing paused.";
             return;
         }
 
-        if (!_printModule.IsEnrolled)
+        if (!printModule.IsEnrolled)
         {
             using var prompt = new EnrollPromptForm();
             // Codes shorter than 4 characters are dropped without trying to enroll.
-            if (prompt.ShowDialog(this) != DialogResult.OK || prompt.Code.Length < 4) return;
+            if (prompt.ShowDialog(owner) != DialogResult.OK || prompt.Code.Length < 4) return;
 
-            _printButton.Enabled = false;
+            printButton.Enabled = false;
             try
             {
-                await _printModule.EnrollAsync(prompt.Code, CancellationToken.None);
+                await printModule.EnrollAsync(prompt.Code, CancellationToken.None);
             }
             catch (Exception ex)
             {
-                _printStatus.Text = "Could not connect: " + ex.Message;
+                printStatus.Text = "Could not connect: " + ex.Message;
                 return;
             }
             finally
             {
                 // Re-enabled on both success and failure; a failed enroll returns before Start,
                 // leaving printing off.
-                _printButton.Enabled = true;
+                printButton.Enabled = true;
             }
         }
 
-        _printModule.Start();
-        _printButton.Text = "Pause printing";
+        printModule.Start();
+        printButton.Text = "Pause printing";
     }
 
     private async Task StartAsync()

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -25,6 +26,33 @@ public class StartupExeTests
         Assert.Equal("Background", ModeOf("x", "--Background"));
         Assert.Equal("Window", ModeOf());
         Assert.Equal("Window", ModeOf("--uninstall-later", "C:\\books\\a.xls"));
+    }
+
+    /// <summary>A settings file that is not JSON: the updater launch ends in the crash report, not in a type initialiser.</summary>
+    [Fact]
+    public void GarbledSettings_EndABackgroundLaunchWithItsCrashReport()
+    {
+        // Pia.exe and what it loads, beside a garbled settings file, keeping its data in a folder of its own.
+        var dir = Path.Combine(Path.GetTempPath(), "garbled-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)
+                         .Where(f => f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("Pia.exe")))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(dir, "collector.settings.json"), """{ "baseUrl": "http://127.0.0.1:5080/" "allowUncalibratedPacks": true }""");
+            var start = new ProcessStartInfo(Path.Combine(dir, "Pia.exe"), "--background") { UseShellExecute = false };
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+
+            using var pia = Process.Start(start)!;
+            Assert.True(pia.WaitForExit(60_000));
+
+            var root = Path.Combine(dir, "data", "Obtafen", "Collector");
+            Assert.Equal(1, pia.ExitCode);
+            Assert.Contains("crash origin=background JsonException", File.ReadAllText(Path.Combine(root, "launch.log")));
+            Assert.Contains("JsonException", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(root, "diagnostics"), "crash-*.log"))));
+        }
+        finally { Directory.Delete(dir, recursive: true); }
     }
 
     [Fact]

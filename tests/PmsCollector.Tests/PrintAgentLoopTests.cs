@@ -22,13 +22,14 @@ public class PrintAgentLoopTests
     private static string Printer(string id, string agentId, bool active) =>
         $$$"""{"id":"{{{id}}}","label":"Counter {{{id}}}","kind":"agent","payloads":["escpos"],"reach":{"agent":{"agentId":"{{{agentId}}}","winName":"EPSON {{{id}}}","mode":"raw"}},"isActive":{{{(active ? "true" : "false")}}}}""";
 
-    [Fact]
-    public async Task ClaimedJobIsDownloadedExecutedAndTransitionedWithTheOutcomesError()
+    /// <summary>
+    /// The service with job_1 queued once on prn_1, this agent's one active printer; each claim and
+    /// transition body is handed on.
+    /// </summary>
+    private static FakeService OneJobService(Action<string> claimed, Action<string> transitioned)
     {
-        var transitioned = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        string? claimBody = null;
         var claims = 0;
-        using var service = new FakeService((path, body) =>
+        return new FakeService((path, body) =>
         {
             switch (path)
             {
@@ -39,17 +40,25 @@ public class PrintAgentLoopTests
                 case "/api/print/agent/claim":
                     // The job is handed out once; later rounds find the queue empty.
                     if (Interlocked.Increment(ref claims) > 1) return (200, """{"jobs":[]}""");
-                    claimBody = body;
+                    claimed(body);
                     return (200, $$"""{"jobs":[{"job":{"id":"job_1","printerId":"prn_1","docType":"receipt","payloadKind":"escpos"},"printer":{{Printer("prn_1", "agt_me", true)}},"payloadUrl":"api/print/agent/jobs/job_1/payload","leaseExpiresAt":1}]}""");
                 case "/api/print/agent/jobs/job_1/payload":
                     return (200, "ESC@hello");
                 case "/api/print/agent/jobs/job_1/transition":
-                    transitioned.TrySetResult(body);
+                    transitioned(body);
                     return (200, """{"job":{"id":"job_1","state":"failed"}}""");
                 default:
                     return (404, "no route");
             }
         });
+    }
+
+    [Fact]
+    public async Task ClaimedJobIsDownloadedExecutedAndTransitionedWithTheOutcomesError()
+    {
+        var transitioned = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        string? claimBody = null;
+        using var service = OneJobService(body => claimBody = body, body => transitioned.TrySetResult(body));
         var executor = new RecordingExecutor(PrintOutcome.Failed("connect_failed", "The spooler is not there."));
         using var cts = new CancellationTokenSource(Bound);
         var run = new PrintAgentLoop(service.Client("agt_me"), executor, new Printers(null), "1.2.3",
@@ -65,6 +74,21 @@ public class PrintAgentLoopTests
         Assert.Equal("failed", transition.GetProperty("to").GetString());
         Assert.Equal("connect_failed", transition.GetProperty("error").GetProperty("code").GetString());
         Assert.Equal("The spooler is not there.", transition.GetProperty("error").GetProperty("message").GetString());
+    }
+
+    /// <summary>Pausing while the spooler writes must not drop the report: the job would stay leased and print again.</summary>
+    [Fact]
+    public async Task LoopStoppedWhileTheExecutorRunsStillReportsTheOutcomeOnce()
+    {
+        var transitions = new ConcurrentQueue<string>();
+        using var service = OneJobService(_ => { }, transitions.Enqueue);
+        using var cts = new CancellationTokenSource(Bound);
+        var executor = new RecordingExecutor(PrintOutcome.Sent, whileExecuting: cts.Cancel);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new PrintAgentLoop(service.Client("agt_me"), executor, new Printers(null), "1.2.3", (_, _) => { }).RunAsync(cts.Token));
+
+        Assert.Equal("sent", JsonDocument.Parse(Assert.Single(transitions)).RootElement.GetProperty("to").GetString());
     }
 
     /// <summary>
@@ -123,13 +147,15 @@ public class PrintAgentLoopTests
                 new Printers(null), "1.2.3", (_, _) => { }).RunAsync(cts.Token));
     }
 
-    private sealed class RecordingExecutor(PrintOutcome outcome) : IPrintExecutor
+    /// <summary>Records each job and answers <paramref name="outcome"/>, after <paramref name="whileExecuting"/> when given.</summary>
+    private sealed class RecordingExecutor(PrintOutcome outcome, Action? whileExecuting = null) : IPrintExecutor
     {
         public ConcurrentQueue<(string, string)> Executed { get; } = new();
 
         public Task<PrintOutcome> ExecuteAsync(ClaimedFabricJob job, byte[] payload, CancellationToken ct)
         {
             Executed.Enqueue((job.Job.Id, Encoding.UTF8.GetString(payload)));
+            whileExecuting?.Invoke();
             return Task.FromResult(outcome);
         }
     }

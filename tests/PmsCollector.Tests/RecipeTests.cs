@@ -119,19 +119,22 @@ public sealed class RecipeTests : IDisposable
     [Fact]
     public void CascadeSettlesTheDatasetOnTheFirstSuccess()
     {
-        var executor = new ScriptedExecutor(ReportStatus.Ok);
+        var executor = new ScriptedExecutor(ExportFolder(), ReportStatus.Ok);
 
         var result = new CascadeRunner(executor, () => 0, 60_000).Run(TrialPlan());
 
-        Assert.Equal(ReportStatus.Ok, Assert.Single(result.Datasets).Status);
-        Assert.Equal(new[] { "A.csv" }, result.Files);
+        // The run hands on the files where they lie; the outcomes name them.
+        var dataset = Assert.Single(result.Datasets);
+        Assert.Equal(ReportStatus.Ok, dataset.Status);
+        Assert.Equal(new[] { "A.csv" }, dataset.Files);
+        Assert.Equal(new[] { Path.Combine(executor.ExportFolder, "A.csv") }, result.Files);
         Assert.Equal(new[] { CascadeRunner.SweepAttempts }, executor.Attempts);
     }
 
     [Fact]
     public void CascadeRetriesInTheGrindWhatTheSweepFailed()
     {
-        var executor = new ScriptedExecutor(ReportStatus.Failed, ReportStatus.Ok);
+        var executor = new ScriptedExecutor(ExportFolder(), ReportStatus.Failed, ReportStatus.Ok);
 
         var result = new CascadeRunner(executor, () => 0, 60_000).Run(TrialPlan());
 
@@ -142,11 +145,9 @@ public sealed class RecipeTests : IDisposable
     [Fact]
     public void ACascadeWhoseReportExportedAFileYieldsAPromotionCandidate()
     {
-        var exportFolder = Path.Combine(Path.GetTempPath(), "pms-export-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(exportFolder);
-        _temp.Add(exportFolder);
+        var exportFolder = ExportFolder();
         var plan = TrialPlan();
-        var executor = new ScriptedExecutor(ReportStatus.Ok) { ExportFolder = exportFolder };
+        var executor = new ScriptedExecutor(exportFolder, ReportStatus.Ok);
 
         var outcome = Assert.Single(new CascadeRunner(executor, () => 0, 60_000).Run(plan).Datasets);
         var recipe = plan.Registry.Single(r => r.Key == outcome.RecipeKey);
@@ -159,27 +160,34 @@ public sealed class RecipeTests : IDisposable
     }
 
     /// <summary>
-    /// Answers each run with the next scripted status; an ok run yields <c>FileName.csv</c> by its
-    /// bare name, as the engine does, writing it with a header line into <see cref="ExportFolder"/> when one is set.
+    /// Answers each run with the next scripted status; an ok run writes <c>FileName.csv</c> with a
+    /// header line into the export folder and yields its full path, as the engine does.
     /// </summary>
-    private sealed class ScriptedExecutor(params string[] statuses) : IRecipeExecutor
+    private sealed class ScriptedExecutor(string exportFolder, params string[] statuses) : IRecipeExecutor
     {
         private readonly Queue<string> _statuses = new(statuses);
 
         public List<int> Attempts { get; } = [];
 
-        public string? ExportFolder { get; init; }
+        public string ExportFolder => exportFolder;
 
         public RecipeRunResult Run(ReportRecipe recipe, int attempts)
         {
             Attempts.Add(attempts);
             var status = _statuses.Dequeue();
-            string[] files = status == ReportStatus.Ok ? [recipe.FileName + ".csv"] : [];
-            if (ExportFolder is not null && files.Length != 0)
-                File.WriteAllText(Path.Combine(ExportFolder, files[0]), "Item,Qty\r\nDolo 650,40\r\n");
+            string[] files = status == ReportStatus.Ok ? [Path.Combine(exportFolder, recipe.FileName + ".csv")] : [];
+            foreach (var file in files) File.WriteAllText(file, "Item,Qty\r\nDolo 650,40\r\n");
 
             return new RecipeRunResult(status, files.Length == 0 ? null : 3, 10, null, files, attempts, Definitive: false);
         }
+    }
+
+    private string ExportFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "pms-export-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        _temp.Add(folder);
+        return folder;
     }
 
     private BurstPlan TrialPlan() =>

@@ -7,9 +7,9 @@ using Xunit;
 namespace PmsCollector.Tests;
 
 /// <summary>
-/// The terminal page's bridge commands, called the way TerminalBridgeHost dispatches a message
-/// (envelope JSON in, reply envelope JSON out), wired as TerminalModule wires them, with the
-/// print-agent API on a loopback listener.
+/// The terminal page's bridge commands: the handlers TerminalBridgeCommands hands out, their results
+/// as the page receives them and the codes of their typed errors, wired as TerminalModule wires them,
+/// with the print-agent API on a loopback listener.
 /// </summary>
 public sealed class TerminalBridgeTests : IDisposable
 {
@@ -50,10 +50,10 @@ public sealed class TerminalBridgeTests : IDisposable
         var signedIn = new TaskCompletionSource<QrLoginSignedIn>(TaskCreationOptions.RunContinuationsAsynchronously);
         _qrLogin!.SignedIn += s => signedIn.TrySetResult(s);
 
-        var start = Ok(await Call(commands, "session.qrLogin.start"));
+        var start = await Ok(commands, "session.qrLogin.start");
         Assert.Equal(("chl_1", "obtafen://login/chl_1", Environment.MachineName),
             (start.GetProperty("challengeId").GetString(), start.GetProperty("qrPayload").GetString(), label));
-        var pending = Ok(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}"""));
+        var pending = await Ok(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}""");
         Assert.Equal(("pending", service.ChallengeExpiresAt), (pending.GetProperty("state").GetString(), pending.GetProperty("expiresAt").GetInt64()));
 
         approved = true;    // the phone scans and the service approves
@@ -100,7 +100,7 @@ public sealed class TerminalBridgeTests : IDisposable
         var commands = Commands(service);
         var failed = new TaskCompletionSource<QrLoginFailed>(TaskCreationOptions.RunContinuationsAsynchronously);
         _qrLogin!.Failed += f => failed.TrySetResult(f);
-        Ok(await Call(commands, "session.qrLogin.start"));
+        await Ok(commands, "session.qrLogin.start");
 
         var poll = await PollUntilSettled(commands, "chl_1");
 
@@ -123,38 +123,38 @@ public sealed class TerminalBridgeTests : IDisposable
         File.WriteAllText(outside, "not a session");
         var commands = Commands(null);
 
-        var listed = Ok(await Call(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray().ToArray();
+        var listed = (await Ok(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray().ToArray();
         Assert.Equal(new[] { "usr_new", "usr_old" }, listed.Select(s => s.GetProperty("userId").GetString()).ToArray());
         Assert.All(listed, s => Assert.False(s.TryGetProperty("authToken", out _)));    // display only, no tokens
 
-        var active = Ok(await Call(commands, "session.activate", """{"userId":"usr_old"}"""));
+        var active = await Ok(commands, "session.activate", """{"userId":"usr_old"}""");
         Assert.Equal(("auth-usr_old", "loc-usr_old", """{"location_id":"loc_1"}"""),
             (active.GetProperty("authToken").GetString(), active.GetProperty("locationToken").GetString(), active.GetProperty("selectJson").GetString()));
-        Assert.Equal("not_found", ErrorCode(await Call(commands, "session.activate", """{"userId":"usr_lapsed"}""")));
+        Assert.Equal("not_found", await ErrorCode(commands, "session.activate", """{"userId":"usr_lapsed"}"""));
 
         // An id that would be a path names no file, so nothing outside the store is touched.
-        Assert.Equal(0, Ok(await Call(commands, "session.clear", """{"userId":"../outside"}""")).GetProperty("cleared").GetInt32());
+        Assert.Equal(0, (await Ok(commands, "session.clear", """{"userId":"../outside"}""")).GetProperty("cleared").GetInt32());
         Assert.True(File.Exists(outside));
-        Assert.Equal(1, Ok(await Call(commands, "session.clear", """{"userId":"usr_new"}""")).GetProperty("cleared").GetInt32());
-        Assert.Equal(1, Ok(await Call(commands, "session.clear")).GetProperty("cleared").GetInt32());
-        Assert.Empty(Ok(await Call(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray());
+        Assert.Equal(1, (await Ok(commands, "session.clear", """{"userId":"usr_new"}""")).GetProperty("cleared").GetInt32());
+        Assert.Equal(1, (await Ok(commands, "session.clear")).GetProperty("cleared").GetInt32());
+        Assert.Empty((await Ok(commands, "session.listBundles")).GetProperty("sessions").EnumerateArray());
     }
 
     [Fact]
     public async Task BadCallsAnswerWithTheirErrorCodes()
     {
         var unenrolled = Commands(null);
-        Assert.Equal("unknown_command", ErrorCode(await Call(unenrolled, "session.qrLogin.cancel")));
-        Assert.Equal("invalid_payload", ErrorCode(await Call(unenrolled, "session.activate", """{"userId":7}""")));
-        Assert.Equal("not_enrolled", ErrorCode(await Call(unenrolled, "session.qrLogin.start")));
+        Assert.False(unenrolled.TryGetHandler("session.qrLogin.cancel", out _));
+        Assert.Equal("invalid_payload", await ErrorCode(unenrolled, "session.activate", """{"userId":7}"""));
+        Assert.Equal("not_enrolled", await ErrorCode(unenrolled, "session.qrLogin.start"));
 
         // A second start supersedes the first QR: its id is no longer known.
         using var service = new FakeService((path, _) => path.EndsWith("/claim") ? (200, """{"state":"pending"}""") : null);
         var commands = Commands(service);
-        Ok(await Call(commands, "session.qrLogin.start"));
-        Assert.Equal("chl_2", Ok(await Call(commands, "session.qrLogin.start")).GetProperty("challengeId").GetString());
-        Assert.Equal("not_found", ErrorCode(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}""")));
-        Assert.Equal("pending", Ok(await Call(commands, "session.qrLogin.poll", """{"challengeId":"chl_2"}""")).GetProperty("state").GetString());
+        await Ok(commands, "session.qrLogin.start");
+        Assert.Equal("chl_2", (await Ok(commands, "session.qrLogin.start")).GetProperty("challengeId").GetString());
+        Assert.Equal("not_found", await ErrorCode(commands, "session.qrLogin.poll", """{"challengeId":"chl_1"}"""));
+        Assert.Equal("pending", (await Ok(commands, "session.qrLogin.poll", """{"challengeId":"chl_2"}""")).GetProperty("state").GetString());
     }
 
     /// <summary>QrLoginClient.StartAsync documents TerminalNotEnrolledException for "no credential, or the cloud rejected it".</summary>
@@ -164,10 +164,10 @@ public sealed class TerminalBridgeTests : IDisposable
         using var service = new FakeService((path, _) => path == "/print/agent/token"
             ? (401, """{"error":"This agent is unknown or has been disconnected"}""")
             : null);
-        Assert.Equal("not_enrolled", ErrorCode(await Call(Commands(service), "session.qrLogin.start")));
+        Assert.Equal("not_enrolled", await ErrorCode(Commands(service), "session.qrLogin.start"));
     }
 
-    // -- the host's dispatch, and the module's wiring -------------------------------------------
+    // -- the module's wiring and the handlers' ends ----------------------------------------------
 
     private QrLoginClient? _qrLogin;
 
@@ -180,41 +180,25 @@ public sealed class TerminalBridgeTests : IDisposable
         return new TerminalBridgeCommands(_credentials, _sessions, _qrLogin, new NoPrinters());
     }
 
-    /// <summary>TerminalBridgeHost.OnWebMessageReceived without the WebView2 ends.</summary>
-    private static async Task<JsonElement> Call(TerminalBridgeCommands commands, string cmd, string payload = "{}")
-    {
-        var call = JsonSerializer.Deserialize<BridgeCallWire>(
-            $$"""{"kind":"call","id":"c1","cmd":"{{cmd}}","payload":{{payload}}}""", BridgeJson.Options)!;
-        object reply;
-        if (!commands.TryGetHandler(call.Cmd, out var handler))
-            reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire("unknown_command", $"'{call.Cmd}' is not a bridge command."));
-        else
-        {
-            try { reply = new BridgeReplyOkWire(call.Id, await handler(call.Payload, CancellationToken.None)); }
-            catch (BridgeCommandException ex) { reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire(ex.Code, ex.Message)); }
-            catch (Exception ex) { reply = new BridgeReplyErrorWire(call.Id, new BridgeErrorWire("host_error", ex.Message)); }
-        }
-        var wire = JsonDocument.Parse(JsonSerializer.Serialize(reply, BridgeJson.Options)).RootElement;
-        Assert.Equal(("reply", "c1"), (wire.GetProperty("kind").GetString(), wire.GetProperty("id").GetString()));
-        return wire;
-    }
-
     private static async Task<T> Within<T>(Task<T> task)
     {
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(Bound)));
         return await task;
     }
 
-    private static JsonElement Ok(JsonElement reply)
+    /// <summary>The command's handler, run as TerminalBridgeHost runs it; its result as the page receives it.</summary>
+    private static async Task<JsonElement> Ok(TerminalBridgeCommands commands, string cmd, string payload = "{}")
     {
-        Assert.True(reply.GetProperty("status").GetString() == "ok", reply.GetRawText());
-        return reply.GetProperty("result");
+        Assert.True(commands.TryGetHandler(cmd, out var handler), cmd);
+        var result = await handler(JsonDocument.Parse(payload).RootElement, CancellationToken.None);
+        return JsonDocument.Parse(JsonSerializer.Serialize(result, BridgeJson.Options)).RootElement;
     }
 
-    private static string? ErrorCode(JsonElement reply)
+    /// <summary>The code of the typed error the command's handler throws, which the host sends as the reply's error.</summary>
+    private static async Task<string> ErrorCode(TerminalBridgeCommands commands, string cmd, string payload = "{}")
     {
-        Assert.True(reply.GetProperty("status").GetString() == "error", reply.GetRawText());
-        return reply.GetProperty("error").GetProperty("code").GetString();
+        Assert.True(commands.TryGetHandler(cmd, out var handler), cmd);
+        return (await Assert.ThrowsAsync<BridgeCommandException>(() => handler(JsonDocument.Parse(payload).RootElement, CancellationToken.None))).Code;
     }
 
     /// <summary>Polls as the page does until the challenge leaves pending.</summary>
@@ -223,7 +207,7 @@ public sealed class TerminalBridgeTests : IDisposable
         var deadline = DateTime.UtcNow + Bound;
         while (true)
         {
-            var result = Ok(await Call(commands, "session.qrLogin.poll", $$"""{"challengeId":"{{challengeId}}"}"""));
+            var result = await Ok(commands, "session.qrLogin.poll", $$"""{"challengeId":"{{challengeId}}"}""");
             if (result.GetProperty("state").GetString() != "pending") return result;
             Assert.True(DateTime.UtcNow < deadline, "the challenge never settled");
             await Task.Delay(100);

@@ -97,7 +97,9 @@ public sealed class PrintAgentLoop
             var payload = await _client.DownloadPayloadAsync(claimed.PayloadUrl, ct);
             var outcome = await _executor.ExecuteAsync(claimed, payload, ct);
             var error = outcome.Code is { } code ? new FabricErrorInfo(code, outcome.Message ?? "") : null;
-            await _client.TransitionAsync(job.Id, new FabricTransitionRequest(outcome.State, error), ct);
+            // Once the executor has returned, its outcome is reported even when the loop is being
+            // stopped: a dropped report leaves the job leased, and it would print again.
+            await _client.TransitionAsync(job.Id, new FabricTransitionRequest(outcome.State, error), CancellationToken.None);
             Report("job", outcome.State == "sent"
                 ? $"Printed job {job.Id} ({job.DocType}) on {claimed.Printer.Label}"
                 : $"Job {job.Id} on {claimed.Printer.Label} {outcome.State}: {outcome.Message}");

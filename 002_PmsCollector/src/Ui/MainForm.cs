@@ -331,12 +331,15 @@ public sealed class MainForm : Form, IFlowInteraction
         return gate.Task;
     }
 
-    public Task<string?> RequestMargExePathAsync(CancellationToken ct)
+    public Task<string?> RequestMargExePathAsync(CancellationToken ct) => RequestMargExePathAsync(this);
+
+    /// <summary>The dialog that finds margwin.exe, shared with <see cref="FieldMainForm"/>.</summary>
+    internal static Task<string?> RequestMargExePathAsync(Form owner)
     {
         var tcs = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The file dialog must be shown from the UI thread; the caller gets null if it is
         // dismissed.
-        BeginInvoke(() =>
+        owner.BeginInvoke(() =>
         {
             using var dialog = new OpenFileDialog
             {
@@ -344,7 +347,7 @@ public sealed class MainForm : Form, IFlowInteraction
                 Filter = "MARG application|margwin.exe|Programs|*.exe"
             };
 
-            tcs.TrySetResult(dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null);
+            tcs.TrySetResult(dialog.ShowDialog(owner) == DialogResult.OK ? dialog.FileName : null);
         });
 
         return tcs.Task;

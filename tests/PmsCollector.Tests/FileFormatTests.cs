@@ -204,6 +204,12 @@ public sealed class FileFormatTests : IDisposable
         Assert.Equal(new[] { "stock.xls" }, result.Sources);
         Assert.Contains("1 left out: stock2.xls: OLE2 file has no readable FAT", result.Note);
         Assert.Equal(result.Files, Directory.GetFiles(outFolder)); // the torn copy is not left to be staged
+
+        // A recipe on the export folder (its default base), with no export folder given: refused with the reason.
+        recipe.OutputBase = null;
+        var unplaced = FilePickup.Collect(recipe, Path.Combine(_root, "marg"), null, outFolder, Since);
+        Assert.False(unplaced.Ok);
+        Assert.Contains("export folder is not set", unplaced.Failure);
     }
 
     [Fact]

@@ -159,6 +159,14 @@ public sealed class GstTests : IDisposable
         Assert.Contains(verdict.Findings, f => f.Defect == defect && f.IsFatal);
     }
 
+    [Fact]
+    public void A_b2c_hsn_total_with_no_b2c_supply_behind_it_disagrees_with_itself()
+    {
+        var verdict = GstReturnReader.Read(Edit(Edit(Gstr1(), "b2cs", "[]"), "nil", "null"), Gstr3b());
+
+        Assert.Contains(verdict.Findings, f => f.Defect == GstDefect.ReturnsDisagree && f.Message.Contains("disagrees with itself"));
+    }
+
     [Theory]
     [InlineData("3b", "sup_details.osup_det.camt", "30.01", null)]                       // within tolerance
     [InlineData("1", "gstin", "\"27aapfu0939f1zv\"", null)]                              // a lowercase GSTIN checks out

@@ -115,7 +115,7 @@ public static class GstReturnReader
         // The HSN total may or may not include non-GST supplies, so either sum is accepted.
         // Nothing is checked when both sides are zero. For example, B2C 1000.00 plus non-GST 50.00
         // agrees with an HSN total of either 1000.00 or 1050.00.
-        if (b2cTotal + nonGst > 0 && !Agrees(hsnTotal, b2cTotal) && !Agrees(hsnTotal, b2cTotal + nonGst))
+        if ((b2cTotal + nonGst > 0 || hsnTotal != 0) && !Agrees(hsnTotal, b2cTotal) && !Agrees(hsnTotal, b2cTotal + nonGst))
         {
             findings.Add(new GstFinding(GstDefect.ReturnsDisagree,
                 $"GSTR-1's B2C supplies total {b2cTotal:0.00} ({taxable:0.00} taxable + {nilExempt:0.00} nil-rated/exempt" +

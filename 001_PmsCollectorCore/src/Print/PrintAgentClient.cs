@@ -47,7 +47,7 @@ public sealed class PrintAgentClient : IDisposable
         string code, string machineName, string version, CancellationToken ct)
     {
         // Enrollment carries no bearer token, since there is no credential yet to mint one from.
-        var response = await _http.PostAsJsonAsync(
+        using var response = await _http.PostAsJsonAsync(
             new Uri(_baseUri, "print/agent/enroll"),
             new AgentEnrollExchangeRequest(code, machineName, version), Json, ct);
         await ThrowIfNotOk(response, "enroll");
@@ -134,7 +134,7 @@ public sealed class PrintAgentClient : IDisposable
         if (_token is not null && _tokenExpiresAt - now > TokenSlack.TotalMilliseconds)
             return _token;
 
-        var response = await _http.PostAsJsonAsync(
+        using var response = await _http.PostAsJsonAsync(
             new Uri(_baseUri, "print/agent/token"),
             new AgentTokenRequest(credential.AgentId, credential.AgentSecret), Json, ct);
         // A 401 here means the credential itself was rejected, which a retry cannot recover, so it

@@ -140,7 +140,7 @@ public static class BurstPlanner
             return (MemberVerdict.Skipped, $"this export has only been measured on the '{string.Join("/", recipe.CalibratedFor)}' screen profile, and this PC renders as '{profile}'");
         // Trial members may run unvalidated, but a disabled one is skipped even on trial.
         if (!recipe.Enabled || (!recipe.Validated && !recipe.Trial))
-            return (MemberVerdict.Skipped, recipe.Validated ? "recipe is switched off (enabled:false)" : "recipe not yet validated on a real MARG install");
+            return (MemberVerdict.Skipped, !recipe.Enabled ? "recipe is switched off (enabled:false)" : "recipe not yet validated on a real MARG install");
         return (MemberVerdict.Eligible, null);
     }
 }

@@ -34,7 +34,7 @@ public static class DateSentinel
         // With the format "dd-MM-yyyy", the characters at 2 and 5 are the dashes, so s[..8] is
         // "dd-MM-yy" and s[8..] holds the last two year digits; for 7 March 2024 that gives
         // "07-03-20" and "24".
-        var s = date.ToString("dd-MM-yyyy");
+        var s = date.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
         return new DateCellText(s[..8], s[8..]);
     }
 

@@ -63,9 +63,9 @@ public static class RecipeText
 
         "fileName" => fileName,
         "fullPath" => Path.Combine(exportFolder, fileName),
-        "today" => asOf.ToString("dd-MM-yyyy"),
-        "fyStart" => FyStart(asOf).ToString("dd-MM-yyyy"),
-        "fyEnd" => FyEnd(asOf).ToString("dd-MM-yyyy"),
+        "today" => asOf.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture),
+        "fyStart" => FyStart(asOf).ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture),
+        "fyEnd" => FyEnd(asOf).ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture),
 
         // The head/tail split a MARG date cell is written in. These pairs expand to one string at run
         // time, like every other textFrom, so nothing is special-cased anywhere downstream.
@@ -85,7 +85,7 @@ public static class RecipeText
         "fyEndCellTail" => DateSentinel.Of(FyEnd(asOf)).Tail,
         "fyEndSentinelCellHead" => DateSentinel.SentinelFor(FyEnd(asOf)).Head,
         "fyEndSentinelCellTail" => DateSentinel.SentinelFor(FyEnd(asOf)).Tail,
-        "todayDigits" => asOf.ToString("ddMMyyyy"),
+        "todayDigits" => asOf.ToString("ddMMyyyy", System.Globalization.CultureInfo.InvariantCulture),
 
         _ => throw new System.ArgumentException($"unknown textFrom '{key}'"),
     };

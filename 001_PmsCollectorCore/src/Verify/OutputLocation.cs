@@ -27,9 +27,12 @@ public static class OutputLocation
         switch (recipe.OutputBase ?? "exportFolder")
         {
             case "exportFolder":
-                // This branch assumes exportFolder is set; the null-forgiving operator only
-                // silences the compiler warning.
-                return Path.GetFullPath(Path.Combine(exportFolder!, leaf));
+                if (exportFolder is null)
+                {
+                    failure = "the bundle's export folder is not set, so the output folder cannot be read";
+                    return null;
+                }
+                return Path.GetFullPath(Path.Combine(exportFolder, leaf));
 
             case "margDir":
                 if (margDirectory is null)

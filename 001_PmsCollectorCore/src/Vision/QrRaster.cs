@@ -16,7 +16,8 @@ public static class QrRaster
 {
     /// <summary>
     /// Draws the payload as a square image of <paramref name="targetPx"/>
-    /// pixels: paper everywhere, ink for dark modules, the code centred.
+    /// pixels (or one a module, where the code has more modules): paper everywhere, ink for dark
+    /// modules, the code centred.
     /// </summary>
     public static QrImage Render(
         string payload,
@@ -37,6 +38,8 @@ public static class QrRaster
 
         var modules = Encode(payload);
         var n = modules.GetLength(0);
+        // A code with more modules than pixels is drawn at one pixel a module, larger than asked.
+        targetPx = Math.Max(targetPx, n);
         // Integer division gives each module a whole number of pixels. For example, 200 px with 33
         // modules gives 6 px per module, a drawn size of 198 and a 1 px offset.
         var module = Math.Max(1, targetPx / n);

@@ -95,6 +95,8 @@ public sealed class UploadPlanner
         CompanyInfo? company = null,
         RunEnding? ending = null)
     {
+        // The upload's duration goes up in the manifest's timings, so it is taken before the submit.
+        var sinceStart = System.Diagnostics.Stopwatch.StartNew();
         // Hash first, for every file, before presigning: the manifest needs them all and
         // hashing is local and quick next to the uploads.
         var manifestFiles = new List<ManifestFile>();
@@ -150,6 +152,7 @@ public sealed class UploadPlanner
             }
         }
 
+        timings["uploadMs"] = sinceStart.ElapsedMilliseconds;
         progress?.Report(new UploadProgress("manifest", null, filePaths.Count, filePaths.Count));
         var result = await _client.SubmitManifestAsync(
             new ManifestRequest(manifestFiles, collector, reports.ToList(), datasets.ToList(), timings, company, ending), ct);

@@ -27,7 +27,7 @@ internal static class FlowFactory
         var run = System.IO.Path.Combine(CollectorPaths.Diagnostics, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
         // The edition decides which class of sink.
-        IDiagnosticSink sink = Edition.IsField ? new RingBufferSink(run) : new FullTraceSink(run, settings.AllowUncalibratedPacks);
+        IDiagnosticSink sink = Edition.IsField ? new RingBufferSink(run) : new FullTraceSink(run, wantsStepTraces: true);
 
         // The reporter is matched with the sink by the same edition check.
         IReporter reporter = Edition.IsField

@@ -14,8 +14,7 @@ public sealed class FullTraceSink : IDiagnosticSink
 
     public FullTraceSink(string directory, bool wantsStepTraces)
     {
-        // On the dev build this comes from the setting that allows uncalibrated packs, so step
-        // traces may be off.
+        // FlowFactory passes true on the dev build, whose sink records everything, always.
         WantsStepTraces = wantsStepTraces;
         Directory = directory;
     }

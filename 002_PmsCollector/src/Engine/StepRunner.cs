@@ -498,9 +498,9 @@ public sealed class StepRunner
 
             if (undelayedAnchors == 0)
             {
-                // Here outcome enumeration still honours ExpectChange even when the step has a
-                // readback, unlike PlainOutcome.
-                if (step.ExpectChange && !settle.Changed)
+                // As in PlainOutcome, a cell or text readback that passed has already shown the
+                // value landed, so ExpectChange is not asked of the screen as well.
+                if (step.ExpectChange && step.VerifyCell is null && !step.VerifyText && !settle.Changed)
                     return new StepOutcome(false,
                         $"expected the screen to change but it did not (waited {step.Settle.MaxMs}ms)",
                         settle.ElapsedMs, StepVerdict.Continue);

@@ -76,13 +76,15 @@ internal sealed class CommandInbox
             tcs = new TaskCompletionSource<RunCommand>(TaskCreationOptions.RunContinuationsAsynchronously);
             // A new wait replaces any earlier waiter; only the latest one is woken.
             _waiter = tcs;
-            ct.Register(() =>
+            var registration = ct.Register(() =>
             {
                 // The identity check keeps a cancellation from clearing a newer waiter that
                 // replaced this one.
                 lock (_lock) { if (_waiter == tcs) _waiter = null; }
                 tcs.TrySetCanceled(ct);
             });
+            // Released once the wait ends either way, so a long-lived token does not gather them.
+            tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         }
         return tcs.Task;
     }

@@ -133,7 +133,7 @@ internal static class UpdateAgent
         // If the new build cannot move in, the old one is put back and the error rethrown, so the
         // caller logs it and returns 1.
         try { File.Move(staged, canonical); }
-        catch (IOException) { File.Move(InstallPaths.PreviousExe, canonical, overwrite: true); throw; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { File.Move(InstallPaths.PreviousExe, canonical, overwrite: true); throw; }
 
         RemovePrevious();
 
@@ -153,9 +153,9 @@ internal static class UpdateAgent
     }
 
     /// <summary>
-    /// Downloads and hashes one payload. A 404 or any other failure status is reported as null
-    /// rather than an exception - that is the ordinary reason to take the other form of the same
-    /// payload, or to stop.
+    /// Downloads and hashes one payload. A 404, any other failure status or a gzip body that does
+    /// not decompress is reported as null rather than an exception - that is the ordinary reason
+    /// to take the other form of the same payload, or to stop.
     ///
     /// The body is hashed and streamed to the staging file in ONE pass: the two readings of the
     /// same bytes cannot disagree, and a payload is not buffered in memory to be hashed afterwards.
@@ -175,17 +175,27 @@ internal static class UpdateAgent
 
         long bytes = 0;
         using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        // FileShare.None keeps anything else from reading a half-written staging file.
-        using (var file = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
+        try
         {
-            var buffer = new byte[64 * 1024];
-            int read;
-            while ((read = await wire.ReadAsync(buffer)) > 0)
+            // FileShare.None keeps anything else from reading a half-written staging file.
+            using (var file = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
             {
-                await file.WriteAsync(buffer.AsMemory(0, read));
-                hash.AppendData(buffer, 0, read);
-                bytes += read;
+                var buffer = new byte[64 * 1024];
+                int read;
+                while ((read = await wire.ReadAsync(buffer)) > 0)
+                {
+                    await file.WriteAsync(buffer.AsMemory(0, read));
+                    hash.AppendData(buffer, 0, read);
+                    bytes += read;
+                }
             }
+        }
+        catch (InvalidDataException ex)
+        {
+            // A body that does not decompress is a failed fetch too; its partial file goes.
+            Log($"{path}: {ex.Message}");
+            TryDelete(dest);
+            return null;
         }
 
         // Lower-case hex; the comparison ignores case anyway, so either manifest casing matches.

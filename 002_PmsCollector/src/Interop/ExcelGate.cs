@@ -170,14 +170,14 @@ public sealed class ExcelGate
             log($"excel: lift FAILED: {ex.GetType().Name} {ex.Message}");
             // Only a lift that got as far as journalling can have changed HKCU, so restore runs
             // only then; otherwise there is nothing to put back.
+            // The journal is deleted once the restore has put everything back, or when nothing was
+            // journalled; a failed restore keeps it, so the next launch restores from it.
             if (written is not null)
             {
-                try { ExcelFileBlockLease.Restore(values, written, log); }
-                catch (Exception e2) { log($"excel: restore after failure also failed: {e2.Message}"); }
+                try { ExcelFileBlockLease.Restore(values, written, log); TryDeleteJournal(log); }
+                catch (Exception e2) { log($"excel: restore after failure also failed: {e2.Message}; the journal stays and the next launch restores it"); }
             }
-            // Deleted even if the restore failed, so a failed lift never leaves a journal for the
-            // next launch to act on.
-            TryDeleteJournal(log);
+            else TryDeleteJournal(log);
             return new ExcelGate("blocked", 0,
                 "Excel refuses MARG's export file on this PC — exports that need Excel will say so.",
                 officeVersion, null);

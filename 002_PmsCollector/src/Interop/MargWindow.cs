@@ -24,18 +24,26 @@ public sealed class MargWindow
 
     /// <summary>
     /// Processes without a main window, such as one still starting or one hidden, are passed over;
-    /// the first one that has a window wins. The Process objects are not disposed here.
+    /// the first one that has a window wins. The Process objects are disposed before it returns.
     /// </summary>
     public static MargWindow? FindRunning()
     {
-        foreach (var process in Process.GetProcessesByName(ProcessName))
+        var processes = Process.GetProcessesByName(ProcessName);
+        try
         {
-            if (process.MainWindowHandle != IntPtr.Zero)
+            foreach (var process in processes)
             {
-                return new MargWindow { Handle = process.MainWindowHandle, ProcessId = process.Id };
+                if (process.MainWindowHandle != IntPtr.Zero)
+                {
+                    return new MargWindow { Handle = process.MainWindowHandle, ProcessId = process.Id };
+                }
             }
+            return null;
         }
-        return null;
+        finally
+        {
+            foreach (var process in processes) process.Dispose();
+        }
     }
 
     /// <summary>
@@ -87,7 +95,7 @@ public sealed class MargWindow
             WorkingDirectory = Path.GetDirectoryName(exePath) ?? @"C:\",
             UseShellExecute = true,
         };
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
 
         // UTC is used so the deadline is not thrown off by a clock or daylight-saving change; the
         // window is polled every 500 ms.
@@ -146,7 +154,7 @@ public sealed class MargWindow
             if (Win32.IsZoomed(Handle))
             {
                 // At attempt 0 the window was already maximised and nothing was changed.
-                detail = attempt == 0 ? "maximized" : $"maximized after {attempt + 1} attempt(s)";
+                detail = attempt == 0 ? "maximized" : $"maximized after {attempt} attempt(s)";
                 return true;
             }
             changed = true;

@@ -21,10 +21,18 @@ public static class ScreenCapture
         // The virtual screen can start at negative coordinates when a monitor sits left of or
         // above the primary one; its origin is copied to point 0,0 of the bitmap.
         var bmp = new Bitmap(bounds.Width, bounds.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using var graphics = Graphics.FromImage(bmp);
-        // CopyFromScreen throws when the session has no desktop to copy from, which
-        // TryProbeSession reports as a reason.
-        graphics.CopyFromScreen(bounds.Location, System.Drawing.Point.Empty, bounds.Size);
+        try
+        {
+            using var graphics = Graphics.FromImage(bmp);
+            // CopyFromScreen throws when the session has no desktop to copy from, which
+            // TryProbeSession reports as a reason.
+            graphics.CopyFromScreen(bounds.Location, System.Drawing.Point.Empty, bounds.Size);
+        }
+        catch
+        {
+            bmp.Dispose();
+            throw;
+        }
         // The caller owns the bitmap and must dispose it.
         return bmp;
     }

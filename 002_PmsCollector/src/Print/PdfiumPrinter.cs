@@ -8,7 +8,8 @@ namespace PmsCollector.Print;
 /// <summary>
 /// Prints a PDF by rendering each page with Pdfium into the printer's device context.
 ///
-/// <para>Pdfium is a native process-wide library, so it is initialised once.</para>
+/// <para>Pdfium is a native process-wide library that is not thread-safe, so it is initialised
+/// once and one print at a time uses it.</para>
 /// </summary>
 internal static class PdfiumPrinter
 {
@@ -29,6 +30,8 @@ internal static class PdfiumPrinter
         // until it is closed; freeing or moving it sooner would leave Pdfium reading stale memory.
         var pinned = GCHandle.Alloc(pdf, GCHandleType.Pinned);
         var doc = IntPtr.Zero;
+        // Held from load to close: two jobs on different threads must not call into Pdfium at once.
+        Monitor.Enter(InitLock);
         try
         {
             doc = PdfiumNative.FPDF_LoadMemDocument(pinned.AddrOfPinnedObject(), pdf.Length, IntPtr.Zero);
@@ -73,6 +76,7 @@ internal static class PdfiumPrinter
         finally
         {
             if (doc != IntPtr.Zero) PdfiumNative.FPDF_CloseDocument(doc);
+            Monitor.Exit(InitLock);
             pinned.Free();
         }
     }
@@ -95,8 +99,10 @@ internal static class PdfiumPrinter
         double fit = Math.Min(areaW / pageW, areaH / pageH);
         int w = (int)Math.Round(pageW * fit);
         int h = (int)Math.Round(pageH * fit);
-        int x = (int)Math.Round((areaW - w) / 2.0);
-        int y = (int)Math.Round((areaH - h) / 2.0);
+        // The HDC's origin is the printable area's corner, so the hard margin is taken off to place
+        // the page on the full sheet.
+        int x = (int)Math.Round((areaW - w) / 2.0 - e.PageSettings.HardMarginX / 100f * dpiX);
+        int y = (int)Math.Round((areaH - h) / 2.0 - e.PageSettings.HardMarginY / 100f * dpiY);
 
         var hdc = g.GetHdc();
         try

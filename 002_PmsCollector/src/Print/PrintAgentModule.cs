@@ -55,8 +55,13 @@ sealed class PrintAgentModule : IDisposable
 
         _client = new PrintAgentClient(credential.BaseUrl);
         _client.UseCredential(credential);
+        // The previous source was cancelled by Stop, or its loop has ended.
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
-        var loop = new PrintAgentLoop(_client, new WindowsPrintExecutor(),
+        // The loop keeps its own client and token, so a Start soon after a Stop cannot hand the
+        // old loop the new ones.
+        var (client, token) = (_client, _cts.Token);
+        var loop = new PrintAgentLoop(client, new WindowsPrintExecutor(),
             new WindowsPrinterEnumerator(), BuildInfo.Version,
             (_, message) => _status(message));
         _status("Shop printing is on — watching for print jobs.");
@@ -64,11 +69,13 @@ sealed class PrintAgentModule : IDisposable
         // task always completes without a fault.
         _loopTask = Task.Run(async () =>
         {
-            try { await loop.RunAsync(_cts.Token); }
+            try { await loop.RunAsync(token); }
             catch (OperationCanceledException) { _status("Shop printing stopped."); }
             // A revoked agent's credential is discarded.
             catch (PrintAgentRevokedException) { _store.Clear(); _status("This PC was disconnected in Pia. Enter a new code to reconnect."); }
             catch (Exception ex) { _status("Shop printing hit a problem: " + ex.Message); }
+            // Its client goes with the loop, even when a later Start has replaced it.
+            finally { client.Dispose(); }
         });
     }
 

@@ -67,9 +67,11 @@ internal sealed class QrLoginClient : IDisposable
 
         // The mint runs outside the gate; only once it succeeds does the previous loop get
         // cancelled, so a failed mint leaves the old QR and its loop untouched.
-        TerminalLoginChallengeResponse challenge;
+        TerminalLoginChallengeResponse? challenge = null;
         try { challenge = await client.MintTerminalLoginChallengeAsync(new TerminalLoginChallengeRequest(machineLabel), ct); }
         catch (PrintAgentRevokedException ex) { throw new TerminalNotEnrolledException(ex.Message); }
+        // A client made for a new agent id goes with its failed mint; the old loop keeps its own.
+        finally { lock (_gate) { if (challenge is null && client != _client) client.Dispose(); } }
 
         CancellationTokenSource cts;
         lock (_gate)
@@ -77,6 +79,14 @@ internal sealed class QrLoginClient : IDisposable
             // Cancelling first means at most one loop can still write a snapshot for the current
             // challenge id; an older loop that finishes late is filtered out in Finish.
             _cts?.Cancel();
+            // The client behind this challenge is the one later starts reuse; a replaced one goes
+            // with the loop just cancelled.
+            if (client != _client)
+            {
+                _client?.Dispose();
+                _client = client;
+                _clientAgentId = credential.AgentId;
+            }
             cts = new CancellationTokenSource();
             _cts = cts;
             _currentChallengeId = challenge.ChallengeId;
@@ -113,14 +123,14 @@ internal sealed class QrLoginClient : IDisposable
     {
         lock (_gate)
         {
-            // A client is reused while the agent id is unchanged; a different agent id disposes
-            // the old client, which may still be in use by a superseded loop.
+            // A client is reused while the agent id is unchanged; a different agent id gets a new
+            // client, which StartAsync keeps only once its mint succeeds, so the running loop's
+            // client is not disposed under it before then.
             if (_client == null || _clientAgentId != credential.AgentId)
             {
-                _client?.Dispose();
-                _client = new PrintAgentClient(credential.BaseUrl);
-                _client.UseCredential(credential);
-                _clientAgentId = credential.AgentId;
+                var fresh = new PrintAgentClient(credential.BaseUrl);
+                fresh.UseCredential(credential);
+                return fresh;
             }
             return _client;
         }

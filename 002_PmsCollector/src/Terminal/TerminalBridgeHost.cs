@@ -116,7 +116,7 @@ internal sealed class TerminalBridgeHost : IDisposable
     // WebView2 navigates to (redirects, about:blank) are ignored without dispatching anything.
     private bool IsTrustedSource(string? source) =>
         Uri.TryCreate(source, UriKind.Absolute, out var uri)
-        && uri.Scheme == Uri.UriSchemeHttps
+        && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)
         && string.Equals(uri.Host, _virtualHost, StringComparison.OrdinalIgnoreCase);
 
     private void PostReplyError(string id, string code, string message) =>

@@ -9,12 +9,12 @@ namespace PmsCollector.Core.Brand;
 /// midnight-700...) rather than invented values.
 ///
 /// The dark frame and the factual, never decorative Source-health colours are the two places this
-/// palette carries meaning.  See DESIGN-BRIEF §5.2 and §5.4.  See also the Environment decision
-/// for why Studio and Correspondence share one brass voice colour and are told apart structurally.
+/// palette carries meaning.  Studio and Correspondence share one brass voice colour and are told
+/// apart structurally.
 /// </summary>
 public static class Palette
 {
-    /// <summary>Surface environments (DESIGN-BRIEF §5.2).</summary>
+    /// <summary>Surface environments.</summary>
     public static class Env
     {
         /// <summary>The GST environment's understated warmth.</summary>

@@ -2,7 +2,7 @@ namespace PmsCollector.Core.Gst;
 
 /// <summary>
 /// An owner-facing reason a GST-returns book is offered back for re-export, as required by the
-/// agent contract (<c>SourceRecipeHandoff.Defect</c>, NewGSTReport-AgentContract.md §1.5): the
+/// agent contract (<c>SourceRecipeHandoff.Defect</c>): the
 /// agent, which cannot parse the book, names the class of defect that made it offer the run back,
 /// so the server can tell an unreadable export from workbook that read fine but named the wrong
 /// returns.
@@ -10,7 +10,7 @@ namespace PmsCollector.Core.Gst;
 /// Every member carries the exact wire value the Oracle (<c>gst-defect-wire.json</c>), the server
 /// (<c>GstReturnsController</c>), and the desktop Collector body (<c>GstDefectWire</c>) all
 /// serialise to. A build that renames or deletes a member therefore breaks the other three: the
-/// wire value is the contract, not the member name (§6.6.1, Decision 66).
+/// wire value is the contract, not the member name.
 /// </summary>
 public enum GstDefect
 {

@@ -2,7 +2,7 @@ namespace PmsCollector.Core.Install;
 
 /// <summary>
 /// What the agent must do with the process it is starting, decided by comparing what IT is
-/// against the installation directory (§6.6.2).
+/// against the installation directory.
 /// </summary>
 public enum LaunchDecision
 {

@@ -3,11 +3,10 @@ namespace PmsCollector.Core.Office;
 /// <summary>
 /// The value names under FileBlock, with their absolute path for the Microsoft.Win32 registry
 /// API (HKCU\Software\Microsoft\Office\16.0\Excel\Security\FileBlock).  Stable Microsoft
-/// surface, not a guess: PROJECT-RECORD P1.  No "T4Edit" name appears here, deliberately: the
+/// surface, not a guess.  No "T4Edit" name appears here, deliberately: the
 /// render loop needs the binary to start at all and Excel never launches a .cnv file, so T4Edit
-/// stays ClosedBlocked by design, exactly as on every other normal machine.  See the object
-/// file's own header for that reasoning, and §6 in it for why OpenInProtectedView is deliberately
-/// not lifted either.
+/// stays ClosedBlocked by design, exactly as on every other normal machine.  OpenInProtectedView
+/// is deliberately not lifted either.
 /// </summary>
 public static class FileBlockNames
 {

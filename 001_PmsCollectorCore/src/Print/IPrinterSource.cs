@@ -2,8 +2,8 @@ namespace PmsCollector.Core.Print;
 
 /// <summary>
 /// The thin window onto the local machine's installed printers and its print queue, distilled to
-/// exactly what the agent reports to the server. PrintJob-May31.s1's concluding move: the
-/// desktop, not the local agent, holds the read of the printer queue. This interface is
+/// exactly what the agent reports to the server. The desktop, not the local agent, holds the
+/// read of the printer queue. This interface is
 /// deliberately narrow, exposing neither Spooler nor PrintQueue nor any other desktop-only type,
 /// so the agent project builds against a reference-assembly stub without ever carrying the
 /// desktop's PresentationCore/WindowsBase transitive implementation assemblies.

@@ -2,7 +2,7 @@ namespace PmsCollector.Core.Recipes;
 
 /// <summary>
 /// Stateless: one stateful instance would be shared between the startup entry and every live run,
-/// which is a concurrency bug by construction (P-7; the x=5 incident is the worked example).
+/// which is a concurrency bug by construction.
 /// </summary>
 public interface IRecipeExecutor
 {

@@ -1,13 +1,13 @@
 namespace PmsCollector.Core.Recipes;
 
 /// <summary>
-/// Where the recipe's files come from: the desktop's own extracts (P-8's formal-hold corpus's
-/// anchors/, recipes/, uia/) or the agent host's own copy of the same three folders, since a
-/// service process has no UserProfile to read the desktop's extracts from (Gate2/PF-1).
+/// Where the recipe's files come from: the desktop's own extracts
+/// (anchors/, recipes/, uia/) or the agent host's own copy of the same three folders, since a
+/// service process has no UserProfile to read the desktop's extracts from.
 /// </summary>
 public interface IRecipeSource
 {
-    /// <summary>What this source reads from, for the ProofReadModels row's own file name.</summary>
+    /// <summary>What this source reads from.</summary>
     string Describe();
 
     /// <summary>

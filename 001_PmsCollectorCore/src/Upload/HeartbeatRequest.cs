@@ -1,6 +1,6 @@
 namespace PmsCollector.Core.Upload;
 
-/// <summary>포탈 <c>POST /api/pc/heartbeat</c> 행 (<c>collector_heartbeat</c>). 회사 식별은 열쇠+MAC (pc.md §3.2.5).</summary>
+/// <summary>포탈 <c>POST /api/pc/heartbeat</c> 행 (<c>collector_heartbeat</c>). 회사 식별은 열쇠+MAC.</summary>
 public sealed record HeartbeatRequest(
     string Pass,
     string Dataset,

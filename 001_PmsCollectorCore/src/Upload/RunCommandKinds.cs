@@ -2,8 +2,7 @@ namespace PmsCollector.Core.Upload;
 
 /// <summary>
 /// The RunCommand kinds the server speaks (RunCommandResponse.Kind). Of these only "continue" and
-/// "stop" exist today; "retry" is consumed already and simply never fires
-/// (Login-Flow-Lessons C1.5, Milestone4-Contract.md §traceability record).
+/// "stop" exist today; "retry" is consumed already and simply never fires.
 /// </summary>
 public static class RunCommandKinds
 {

@@ -4,7 +4,7 @@ using PmsCollector.Core.RunState;
 namespace PmsCollector.Core.Upload;
 
 /// <summary>
-/// Stage C's engine — hashing, presigning, uploading and the manifest — kept free of
+/// The upload engine — hashing, presigning, uploading and the manifest — kept free of
 /// any UI.
 /// </summary>
 /// <remarks>

@@ -2,7 +2,7 @@ namespace PmsCollector.Core.Upload;
 
 /// <summary>
 /// Which container an .xls file wears. There are export paths that write bare BIFF2-BIFF8 with no
-/// OLE2 wrapper (PROOF-NOTES S10), and the agent, which cannot parse the BIFF, cannot tell those
+/// OLE2 wrapper, and the agent, which cannot parse the BIFF, cannot tell those
 /// apart from anything else merely by reading the worksheet: only the stream signatures can.
 /// </summary>
 public enum XlsContainer

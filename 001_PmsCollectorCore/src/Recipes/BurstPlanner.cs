@@ -68,7 +68,7 @@ public static class BurstPlanner
     /// </summary>
     public static BurstPlan Plan(RecipeSet set, bool officePresent)
         => Plan(set.Datasets, set.Reports, officePresent, set.Pack.Profile,
-            set.Reports.ToDictionary(r => r.Key, r => (IReadOnlyList<string>)set.PendingCropsFor(r), StringComparer.Ordinal));
+            set.Reports.ToDictionary(r => r.Key, r => set.PendingCropsFor(r), StringComparer.Ordinal));
 
     public static BurstPlan Plan(
         IReadOnlyList<DatasetDef> datasets,

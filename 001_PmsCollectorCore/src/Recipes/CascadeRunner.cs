@@ -159,7 +159,7 @@ public sealed class CascadeRunner
         var recipe = member.Recipe;
         var credited = result.Status == ReportStatus.Ok
             ? _credit(recipe, result)
-            : (IReadOnlyDictionary<string, IReadOnlyList<string>>)new Dictionary<string, IReadOnlyList<string>>();
+            : new Dictionary<string, IReadOnlyList<string>>();
         // With more than one yield, the run's single row count cannot be attributed to any one
         // dataset, so rows are stored as null.
         var multi = recipe.Yields.Count > 1;
@@ -255,11 +255,11 @@ public sealed class CascadeRunner
                 var host = plan.Datasets.FirstOrDefault(d => d.Chain.Any(m => m.Key == recipe.Key));
                 // First, not FirstOrDefault, is enough here: host comes from plan.Datasets, and
                 // every dataset has a state.
-                var host_state = host == null ? null : states.First(s => s.Key == host.Key);
+                var hostState = host == null ? null : states.First(s => s.Key == host.Key);
                 // "not needed" is claimed only when the host dataset ended Ok. Otherwise the row
                 // reads "not reached".
                 rows.Add(new ReportOutcome(recipe.Key, ReportStatus.Skipped, null, null,
-                    host_state?.RecipeKey is { } by && host_state.Status == ReportStatus.Ok
+                    hostState?.RecipeKey is { } by && hostState.Status == ReportStatus.Ok
                         ? "not needed — '" + host!.Key + "' was already collected via " + by
                         : "not reached"));
                 continue;
@@ -274,8 +274,8 @@ public sealed class CascadeRunner
                          ?? inLatest[0].Witness;
             // Rows come from the dataset state, not the witness, so a multi-yield satisfier shows
             // null here.
-            var rows_ = inLatest.FirstOrDefault(x => x.Witness.Status == ReportStatus.Ok).State?.Rows;
-            rows.Add(new ReportOutcome(recipe.Key, winner.Status, rows_, winner.DurationMs, winner.Message));
+            var okRows = inLatest.FirstOrDefault(x => x.Witness.Status == ReportStatus.Ok).State?.Rows;
+            rows.Add(new ReportOutcome(recipe.Key, winner.Status, okRows, winner.DurationMs, winner.Message));
         }
         return rows;
     }

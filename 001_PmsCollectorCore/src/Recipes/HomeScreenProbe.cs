@@ -68,7 +68,7 @@ public static class HomeScreenProbe
         var pitch = pitches.Count % 2 == 1
             ? pitches[pitches.Count / 2]
             : (pitches[pitches.Count / 2 - 1] + pitches[pitches.Count / 2]) / 2.0;
-        if (pitch is < 5 or > 60)
+        if (pitch is < RenderProfileRegistry.MinSanePitch or > RenderProfileRegistry.MaxSanePitch)
             return RenderMetric.Unmeasurable(rows.Count,
                 $"the measured row height ({pitch:0.00}px) is not a plausible line of text");
 

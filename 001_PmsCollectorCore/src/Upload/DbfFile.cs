@@ -102,8 +102,8 @@ public static class DbfFile
                 if (stream.Read(entry, 0, 32) != 32 || entry[0] == 0x0D) break;
                 // Names are NUL-padded within 11 bytes; a name using all 11 has no NUL and is
                 // taken whole.
-                var name = Array.IndexOf(entry, (byte)0, 0, 11);
-                fields.Add(Encoding.Latin1.GetString(entry, 0, name < 0 ? 11 : name));
+                var nul = Array.IndexOf(entry, (byte)0, 0, 11);
+                fields.Add(Encoding.Latin1.GetString(entry, 0, nul < 0 ? 11 : nul));
             }
             // An empty field array reads as null, so a header holding only the terminator counts
             // as not a DBF.

@@ -50,7 +50,7 @@ public static class XlsFile
                 return ReadCells(stream, XlsContainer.Ole2Biff8, out failure);
             }
             // A bare BIFF2 stream opens with its 0x0009 BOF record.
-            if (BitConverter.ToUInt16(bytes, 0) == 0x0009)
+            if (BitConverter.ToUInt16(bytes, 0) == Bof)
                 return ReadCells(bytes, XlsContainer.BareBiff2, out failure);
             failure = "not a workbook: neither an OLE2 compound file nor a BIFF stream (first bytes "
                       + BitConverter.ToString(bytes, 0, Math.Min(8, bytes.Length)) + ")";

@@ -76,14 +76,14 @@ public static class DtuPickup
                 Path.GetDirectoryName(file.FullName),
                 Path.GetFullPath(outFolder).TrimEnd(Path.DirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase);
-            var src = sameFile ? file.FullName : Path.Combine(outFolder, file.Name);
+            var outPath = sameFile ? file.FullName : Path.Combine(outFolder, file.Name);
             // The copy is skipped for a file already in the output folder, since copying a file
             // onto itself would fail.
-            if (src != file.FullName)
+            if (outPath != file.FullName)
             {
-                File.Copy(file.FullName, src, overwrite: true);
+                File.Copy(file.FullName, outPath, overwrite: true);
             }
-            kept.Add(src);
+            kept.Add(outPath);
         }
 
         if (kept.Count == 0)

@@ -92,15 +92,15 @@ public static class FilePickup
             {
                 // Same check as the .xls branch: the header's declared record count has
                 // to match what the file holds.
-                if (!DbfFile.VerifyDeclaredCardinality(outPath, file.Length, out var dbfRead, out var dbfReason))
+                if (!DbfFile.VerifyDeclaredCardinality(outPath, file.Length, out var declared, out var dbfReason))
                 {
                     skipped.Add($"{file.Name}: {dbfReason}");
                     File.Delete(outPath);
                     continue;
                 }
-                if (dbfRead is { } dbf)
+                if (declared is { } count)
                 {
-                    rows = Math.Max(rows ?? 0, dbf);
+                    rows = Math.Max(rows ?? 0, count);
                 }
             }
             kept.Add(outPath);

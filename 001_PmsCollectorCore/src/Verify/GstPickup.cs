@@ -103,29 +103,29 @@ public static class GstPickup
         // A missing sibling leaves other null, and the return is then checked alone with no
         // cross-check note.
         var other = sibling is not null && File.Exists(sibling) ? File.ReadAllText(sibling) : null;
-        var file = GstReturnReader.Read(gstr1 ? json : other, gstr3b ? json : other).For(gstr1 ? GstReturn.Gstr1 : GstReturn.Gstr3b);
+        var verdict = GstReturnReader.Read(gstr1 ? json : other, gstr3b ? json : other).For(gstr1 ? GstReturn.Gstr1 : GstReturn.Gstr3b);
 
-        if (file.NeedsCompanyGstin)
+        if (verdict.NeedsCompanyGstin)
         {
-            return PickupResult.Refuse("requires-gstin", file.Summarise());
+            return PickupResult.Refuse("requires-gstin", verdict.Summarise());
         }
-        if (!file.Ok)
+        if (!verdict.Ok)
         {
-            return PickupResult.Fail(file.Summarise());
+            return PickupResult.Fail(verdict.Summarise());
         }
 
         // Rows are counted only for a GSTR-1 that has an outward section; a GSTR-3B always reports
         // null.
-        var rows = gstr1 ? file.Outward is { } o ? OutwardRows(o) : (int?)null : null;
+        var rows = gstr1 ? verdict.Outward is { } o ? OutwardRows(o) : (int?)null : null;
         var notes = new List<string>();
         if (other is not null)
         {
             notes.Add($"cross-checked against {Path.GetFileName(sibling)}");
         }
-        if (file.Findings.Count > 0)
+        if (verdict.Findings.Count > 0)
         {
             // Findings do not refuse.
-            notes.Add(file.Summarise());
+            notes.Add(verdict.Summarise());
         }
 
         return new PickupResult(
@@ -234,25 +234,25 @@ public static class GstPickup
             var json = File.ReadAllText(dest);
 
             var cross = gstr3bPeriod == period.GstnPeriod ? gstr3b : null;
-            var file = GstReturnReader.Read(json, cross).For(GstReturn.Gstr1);
-            if (file.NeedsCompanyGstin)
+            var verdict = GstReturnReader.Read(json, cross).For(GstReturn.Gstr1);
+            if (verdict.NeedsCompanyGstin)
             {
-                return PickupResult.Refuse("requires-gstin", $"{period}: {file.Summarise()}");
+                return PickupResult.Refuse("requires-gstin", $"{period}: {verdict.Summarise()}");
             }
-            if (!file.Ok)
+            if (!verdict.Ok)
             {
-                return PickupResult.Fail($"{period}: {file.Summarise()}");
+                return PickupResult.Fail($"{period}: {verdict.Summarise()}");
             }
             if (cross is not null)
             {
                 // At most one month can match the GSTR-3B's period, so one note is enough.
                 crossChecked = $"{period} cross-checked against {Gstr3b}.json";
             }
-            if (file.Findings.Count > 0)
+            if (verdict.Findings.Count > 0)
             {
-                notes.Add($"{period}: {file.Summarise()}"); // findings do not refuse
+                notes.Add($"{period}: {verdict.Summarise()}"); // findings do not refuse
             }
-            totalRows += file.Outward is { } o ? OutwardRows(o) : 0;
+            totalRows += verdict.Outward is { } o ? OutwardRows(o) : 0;
             files.Add(dest);
         }
 

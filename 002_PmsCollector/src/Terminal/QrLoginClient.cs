@@ -5,10 +5,10 @@ using PmsCollector.Core.Terminal;
 namespace PmsCollector.Terminal;
 
 /// <summary>
-/// One live QR sign-in (plan Phase 2.2). Owns ONE challenge and ONE claim loop: the renderer renders
+/// One live QR sign-in. Owns ONE challenge and ONE claim loop: the renderer renders
 /// <see cref="TerminalLoginChallengeResponse.QrPayload"/> as the QR and polls
 /// <c>session.qrLogin.poll</c> (cheap — a snapshot of this object), and the loop exchanges the
-/// challenge for the cloud session the moment a tick finds it approved (plan 4.2.2).
+/// challenge for the cloud session the moment a tick finds it approved.
 ///
 /// The claim is the ONE-SHOT that never happens twice: the loop stops before it claims and the
 /// snapshot flips to <c>approved</c> only AFTER its tokens are persisted and announced, so a poll
@@ -44,7 +44,7 @@ internal sealed class QrLoginClient : IDisposable
     }
 
     /// <summary>A challenge was approved and its session persisted — the bridge re-broadcasts it
-    /// as a <c>login.completed</c> notify (plan 4.4/4.5) wherever the window is.</summary>
+    /// as a <c>login.completed</c> notify wherever the window is.</summary>
     public event Action<QrLoginSignedIn>? SignedIn;
 
     /// <summary>The loop ended without a session (expired, revoked, faulted) — surfaces as a
@@ -242,7 +242,7 @@ internal sealed class QrLoginClient : IDisposable
     }
 
     /// <summary>
-    /// Build the persisted record from the sign-in bundle (plan 2.2): identity from <c>user</c>; the
+    /// Build the persisted record from the sign-in bundle: identity from <c>user</c>; the
     /// tokens — expiry decoded from their JWT <c>exp</c>; the whole <c>select</c> payload kept
     /// verbatim, because the renderer's <c>activate</c> needs every one of its fields.
     /// </summary>

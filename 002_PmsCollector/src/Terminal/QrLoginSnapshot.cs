@@ -2,7 +2,6 @@ namespace PmsCollector.Terminal;
 
 /// <summary>
 /// One live challenge's current state — the renderer's <c>session.qrLogin.poll</c> reads it.
-/// <c>State</c> is the poll vocabulary: <c>pending|approved|expired|failed</c>
-/// (plan 4.2.2's <c>QrLoginStatus</c>).
+/// <c>State</c> is the poll vocabulary: <c>pending|approved|expired|failed</c>.
 /// </summary>
 public sealed record QrLoginSnapshot(string State, long ExpiresAt, TerminalSessionRecord? Session, string? Message);

@@ -6,16 +6,16 @@ using PmsCollector.Core.Print;
 namespace PmsCollector.Terminal;
 
 /// <summary>
-/// The terminal's slice of the shell's command set (plan Phase 2.2) — handlers keyed by command
+/// The terminal's slice of the shell's command set — handlers keyed by command
 /// name with the shell's manifest-routing shape: <c>Task&lt;object?&gt;</c> result (property
 /// names ARE the wire names), payload the raw JSON element (<c>{}</c> for payload-less commands),
 /// <see cref="BridgeCommandException"/> for a typed error, anything else → <c>internal</c>.
 /// </summary>
 internal sealed class TerminalBridgeCommands
 {
-    // `session`: QR sign-in + signed-in session store (plan 2.2/4.2).
+    // `session`: QR sign-in + signed-in session store.
     // `updater`: the terminal side of the reinstall blocked-state — the update protocol itself
-    //            is the Inno installer the deep link launches (plan 2026-08-05 update contract).
+    //            is the Inno installer the deep link launches.
     private static readonly string[] Capabilities = { "session", "updater" };
 
     private readonly AgentCredentialStore _credentials;
@@ -74,7 +74,7 @@ internal sealed class TerminalBridgeCommands
     {
         var credential = _credentials.Load();
         // An unenrolled terminal reports an empty agent id rather than null.
-        return new BridgeHelloResult(BuildInfo.Version, 1, Capabilities, credential?.AgentId ?? "");
+        return new BridgeHelloResult(BuildInfo.Version, BridgeJson.ContractVersion, Capabilities, credential?.AgentId ?? "");
     }
 
     private MachineIdentityResult Identity()
@@ -101,7 +101,7 @@ internal sealed class TerminalBridgeCommands
             .ToArray());
     }
 
-    // -- session: QR sign-in + signed-in session store (plan 4.2) ------------------------------
+    // -- session: QR sign-in + signed-in session store ----------------------------------------
 
     private async Task<object?> StartQrLoginAsync(JsonElement payload, CancellationToken ct)
     {

@@ -7,7 +7,7 @@ namespace PmsCollector.Terminal;
 /// The C# half of the two-way bridge between the terminal UI in WebView2 and the companion.
 ///
 /// Inbound: WebView2 posts a message -> <see cref="OnWebMessageReceived"/> checks the envelope, trusts
-/// the origin (Support#10), and dispatches to <see cref="TerminalBridgeCommands"/>, which sends exactly
+/// the origin, and dispatches to <see cref="TerminalBridgeCommands"/>, which sends exactly
 /// one reply back over the same channel.
 ///
 /// Outbound: <see cref="PostEvent"/> pushes an event to the renderer (for events that belong to no
@@ -112,7 +112,7 @@ internal sealed class TerminalBridgeHost : IDisposable
         }
     }
 
-    // Support#10 — check the document that sent the message against the bundle's origin. Other pages
+    // Check the document that sent the message against the bundle's origin. Other pages
     // WebView2 navigates to (redirects, about:blank) are ignored without dispatching anything.
     private bool IsTrustedSource(string? source) =>
         Uri.TryCreate(source, UriKind.Absolute, out var uri)

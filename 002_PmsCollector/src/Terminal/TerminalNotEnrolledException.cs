@@ -1,7 +1,7 @@
 namespace PmsCollector.Terminal;
 
 /// <summary>
-/// Thrown when a query is submitted without a saved session.
+/// Thrown when this PC has no agent credential, or the cloud rejected it.
 /// </summary>
 public sealed class TerminalNotEnrolledException : Exception
 {

@@ -23,7 +23,7 @@ internal sealed class TerminalWindow : Form
     /// </summary>
     private const int CrashLoopThreshold = 3;
 
-    /// <summary>The virtual host the UI is served from. Chosen so origin trust (#10) can be asserted on a
+    /// <summary>The virtual host the UI is served from. Chosen so origin trust can be asserted on a
     /// stable, project-owned name rather than a path.</summary>
     public const string VirtualHost = "terminal.obtafen";
 
@@ -129,8 +129,8 @@ internal sealed class TerminalWindow : Form
             ConfigureSettings(core.Settings);
 
             core.ProcessFailed += OnProcessFailed;
-            core.NavigationStarting += OnNavigationStarting;     // #10 (navigation half)
-            core.NewWindowRequested += OnNewWindowRequested;     // #10 (new-window half)
+            core.NavigationStarting += OnNavigationStarting;
+            core.NewWindowRequested += OnNewWindowRequested;
 
             // The bridge host is created before Navigate so its message handler is in place before
             // the page's scripts run.
@@ -162,7 +162,7 @@ internal sealed class TerminalWindow : Form
         settings.AreBrowserAcceleratorKeysEnabled = false;
     }
 
-    // Support#10 — the terminal only ever loads its own bundle. Anything else is cancelled before it
+    // The terminal only ever loads its own bundle. Anything else is cancelled before it
     // loads, so the WebView2 bridge is never reachable from a foreign origin.
     private void OnNavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {

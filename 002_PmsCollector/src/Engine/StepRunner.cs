@@ -61,7 +61,7 @@ public sealed class StepRunner
             using var shot = ScreenCapture.CaptureVirtualScreen();
             // The whole-window frame is taken from the same capture as the crop, so settle and
             // readback both compare against one moment in time.
-            before = Frame.FromBitmap(shot, 192, 120);
+            before = Frame.FromBitmap(shot, Frame.GridWidth, Frame.GridHeight);
             beforeCell = RegionProbe.Extract(shot, cellRect);
             // A null crop means the region falls outside the virtual screen. The step returns
             // here, before any input is sent.
@@ -390,7 +390,7 @@ public sealed class StepRunner
             {
                 // MARG window list and luma frame are computed at most once per sweep, and only when needed.
                 LumaFrame? luma = null;
-                IReadOnlyList<Core.Vision.MargTopWindow>? popups = null;
+                IReadOnlyList<Core.Vision.MargTopWindow>? windows = null;
 
                 foreach (var outcome in step.Outcomes)
                 {
@@ -417,7 +417,7 @@ public sealed class StepRunner
                         // Popup windows are searched first. The positioned or whole-screen match
                         // on the sweep's screenshot runs only when no popup holds the anchor.
                         var match = MatchInPopups(screen, bitmap, outcome.MinScore,
-                                                  ctx, ref luma, ref popups,
+                                                  ctx, ref luma, ref windows,
                                                   out formPopupNote)
                                     ?? MatchAnchor(screen, bitmap, outcome.Anchor!, outcome.At, outcome.MinScore, ctx, out _);
 

@@ -44,11 +44,9 @@ internal static class Uninstaller
         // still report what it did.
         TryDeleteTree(CollectorPaths.Root);
 
-        string exe = InstallPaths.Root;
-
         // Delayed, because this process is running out of that directory. The grace delay lets it
         // exit first.
-        string command = "ping 127.0.0.1 -n 3 >nul & rd /s /q \"" + exe + "\"";
+        string command = "ping 127.0.0.1 -n 3 >nul & rd /s /q \"" + InstallPaths.Root + "\"";
         // The child runs from the temp directory so its own working directory does not hold the
         // install tree open; ping with -n 3 gives roughly two seconds for this process to exit.
         Process.Start(new ProcessStartInfo("cmd.exe", "/c " + command)

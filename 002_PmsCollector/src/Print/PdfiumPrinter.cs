@@ -52,11 +52,11 @@ internal static class PdfiumPrinter
             int pageIndex = 0;
             // The lambda captures a copy of the handle; the document is closed in the finally only
             // after Print returns, so every page callback sees a live handle.
-            var doc2 = doc;
+            var docHandle = doc;
             var sent = new PageSentTracker();
             document.PrintPage += (_, e) =>
             {
-                var page = PdfiumNative.FPDF_LoadPage(doc2, pageIndex);
+                var page = PdfiumNative.FPDF_LoadPage(docHandle, pageIndex);
                 // A page that will not load cancels the rest of the job; pages already rendered
                 // stay sent.
                 if (page == IntPtr.Zero) { e.Cancel = true; return; }

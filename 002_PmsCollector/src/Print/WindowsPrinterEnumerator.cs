@@ -90,10 +90,10 @@ internal sealed partial class WindowsPrinterEnumerator : IPrinterSource
     {
         try
         {
-            using var settings = new PrintDocument();
+            using var document = new PrintDocument();
             // A new PrintDocument starts on the system default printer, so its name is the default
             // queue.
-            return settings.PrinterSettings.PrinterName;
+            return document.PrinterSettings.PrinterName;
         }
         catch
         {

@@ -9,11 +9,11 @@ public static class RenderProbe
 {
     public static RenderMetric Measure(Bitmap screen)
     {
-        int sampleW = Math.Min(screen.Width, 200);
-        int sampleH = Math.Min(screen.Height, 260);
+        int sampleW = Math.Min(screen.Width, HomeScreenProbe.BandRight);
+        int sampleH = Math.Min(screen.Height, HomeScreenProbe.BandBottom);
         // A screen smaller than 200x260 sends an empty buffer with the real screen size, so
         // HomeScreenProbe must handle that case.
-        if (screen.Width < 200 || screen.Height < 260)
+        if (screen.Width < HomeScreenProbe.BandRight || screen.Height < HomeScreenProbe.BandBottom)
             return HomeScreenProbe.Measure([], screen.Width, screen.Height);
 
         var luma = new byte[sampleW * sampleH];

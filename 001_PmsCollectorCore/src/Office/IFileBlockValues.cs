@@ -1,7 +1,7 @@
 namespace PmsCollector.Core.Office;
 
 /// <summary>
-/// Where FileBlock values live: kept this narrow so <c>OfficeSecurityOracle</c> can be proven
+/// Where FileBlock values live: kept this narrow so <see cref="ExcelFileBlockLease"/> can be proven
 /// against an in-memory implementation rather than a real registry hive, and so there is exactly
 /// one place where the real value's HKCU path and USER scope ever live.
 /// </summary>
@@ -25,7 +25,7 @@ public interface IFileBlockValues
     /// <summary>
     /// Whether the key backing these values is ordered by a policy source rather than the user,
     /// which is the "GPO governs internet-sourced media" decision criterion's own finding:
-    /// <see cref="OfficeSecurityOracle"/> reports this rather than deciding anything itself.
+    /// <see cref="ExcelFileBlockLease"/> reports this rather than deciding anything itself.
     /// </summary>
     bool IsPolicyManaged(string name);
 }

@@ -1,6 +1,6 @@
 namespace PmsCollector.Core.Office;
 
-/// <summary>Result of acting on a FileBlock family entry, for the runbook's reporting.</summary>
+/// <summary>Result of acting on a FileBlock family entry, for the run's reporting.</summary>
 public enum LiftOutcome
 {
     /// <summary>Already not blocking: no change made, nothing to undo.</summary>
@@ -16,7 +16,7 @@ public enum LiftOutcome
     PolicyManaged,
 
     /// <summary>
-    /// The lift was attempted but the refreshed oracle still does not show BLOCK-FIXED, which
+    /// The lift was attempted but the probe still does not open the file after it, which
     /// means the value written did not survive Office's own policy re-imposition on this
     /// machine, and the block therefore cannot be cleared for this profile on this machine.
     /// </summary>

@@ -12,7 +12,7 @@ public interface IPrinterSource
 {
     /// <summary>
     /// Every printer the collector could reach on this machine, distilled to exactly what the
-    /// agent reports: <c>Collector.cs</c>'s own <c>DiscoverPrinters</c> normalised -- a display name
+    /// agent reports, normalised -- a display name
     /// stripped of every <c>\</c>, <c>/</c>, <c>@</c>, or <c>$</c> but not trimmed, a
     /// <c>CanPrint</c> older builds sent unconditionally at <see langword="true"/>. Throws only on
     /// a failure of the enumeration itself, which a caller deciding whether to offer a report

@@ -8,9 +8,9 @@ public enum HomeReadiness
     /// <summary>The home toolbar is not on screen at all.</summary>
     NotOnScreen,
 
-    /// <summary>On screen, and its bounds could not be read to check the resolution.</summary>
+    /// <summary>On screen, but its text row pitch matches no known text size.</summary>
     UnknownSize,
 
-    /// <summary>On screen, at the resolution the recipe's coordinates were taken at.</summary>
+    /// <summary>On screen, at a text size one of the render profiles knows.</summary>
     Ready
 }

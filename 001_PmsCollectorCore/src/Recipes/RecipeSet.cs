@@ -229,7 +229,6 @@ public sealed class RecipeSet
     /// <summary>Null when the document is absent; a document that does not parse throws naming it.</summary>
     private static T? ReadOptional<T>(IRecipeSource source, string path) where T : class
     {
-        // The sources answer null for an absent document, whatever the interface's contract says.
         using Stream? stream = source.Open(path);
         if (stream == null) return null;
         try

@@ -33,10 +33,6 @@ public static class ReportStatus
     public const string RequiresC2rAddon = "requires-c2r-addon";
     public const string RequiresRegistration = "requires-registration";
     public const string RequiresGstin = "requires-gstin";
-    /// <summary>
-    /// Refusable omits RequiresOffice, while IsRecognizedRefusal still treats RequiresOffice as a
-    /// refusal.
-    /// </summary>
     public const string RequiresGstModule = "requires-gst-module";
 
     /// <summary>This dataset stayed unproduced — the whole chain was attempted, or the time budget
@@ -51,7 +47,10 @@ public static class ReportStatus
         Exhausted,
     };
 
-    /// <summary>The refusals that name a prerequisite the PMS install lacks.</summary>
+    /// <summary>
+    /// The refusals that name a prerequisite the PMS install lacks. Refusable omits RequiresOffice,
+    /// while IsRecognizedRefusal still treats RequiresOffice as a refusal.
+    /// </summary>
     public static readonly IReadOnlyList<string> Refusable = new[]
     {
         RequiresC2rAddon,

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace PmsCollector.Core.Terminal;
 
-/// <summary>POST /api/terminal/login/challenge — mint the QR.</summary>
+/// <summary>POST terminal/login-challenges — mint the QR.</summary>
 public sealed record TerminalLoginChallengeRequest([property: JsonPropertyName("machine_label")] string MachineLabel);
 
 /// <summary>The challenge's answer — its id, the payload the QR shows and when it expires.</summary>
@@ -31,7 +31,7 @@ public sealed record TerminalSessionBundleWire(
 );
 
 /// <summary>
-/// POST /api/terminal/login/claim answer — <c>state</c> says whether the bundle rides in it.
+/// POST terminal/login-challenges/{id}/claim answer — <c>state</c> says whether the bundle rides in it.
 /// </summary>
 public sealed record TerminalLoginClaimResponse(
     [property: JsonPropertyName("state")] string State,

@@ -1,6 +1,6 @@
 namespace PmsCollector.Core.Upload;
 
-/// <summary>데이터셋(시트) 하나의 수집 결과. heartbeat 에 실려 포탈로 보고된다.</summary>
+/// <summary>One dataset's (sheet's) collection result, reported to the portal in the heartbeat.</summary>
 public sealed record DatasetOutcome(
     string Key,
     string Label,

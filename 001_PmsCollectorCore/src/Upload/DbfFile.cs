@@ -19,7 +19,7 @@ public static class DbfFile
     /// <summary>
     /// Whether the record count a DBF declares accounts for <paramref name="fileLength"/> — header,
     /// that many records, and optionally the dBASE <c>0x1A</c> end-of-file byte. A short file is a torn
-    /// write: <c>PackageFile.Crc32</c> calls it complete, so only this catches it. <paramref name="rows"/>
+    /// write: its checksum alone calls it complete, so only this catches it. <paramref name="rows"/>
     /// is the declared count when the check passes. A DBF too short to carry a header, or one whose
     /// header and record sizes are implausible, fails with a reason in <paramref name="failure"/>.
     /// </summary>
@@ -38,8 +38,8 @@ public static class DbfFile
         }
 
         // Bytes 4..8 hold the record count and 8..12 the header and record sizes; BitConverter
-        // reads them in machine byte order, which is little-endian on every platform .NET 8 runs
-        // on.
+        // reads them in machine byte order, which is little-endian on every platform this program
+        // runs on.
         var declared = BitConverter.ToUInt32(head[4..8]);
         var headerSize = BitConverter.ToUInt16(head[8..10]);
         var recordLength = BitConverter.ToUInt16(head[10..12]);

@@ -1,6 +1,7 @@
 namespace PmsCollector.Core.Upload;
 
-/// <summary>포탈 <c>POST /api/pc/heartbeat</c> 행 (<c>collector_heartbeat</c>). 회사 식별은 열쇠+MAC.</summary>
+/// <summary>A row of the portal's <c>POST collector/heartbeat</c> (<c>collector_heartbeat</c>). The
+/// company is identified by key and MAC.</summary>
 public sealed record HeartbeatRequest(
     string Pass,
     string Dataset,

@@ -34,7 +34,7 @@ public sealed class PairExpiredException : Exception
 /// <summary>
 /// <c>POST /migrate/pair</c> then <c>GET /migrate/pair/{nonce}</c>, polling until the
 /// code is claimed: logged out by design, the no-auth counterpart to
-/// <see cref="MigrateClient"/> that <see cref="MigrateClient"/> itself can't serve (its
+/// <see cref="PmsClient"/> that <see cref="PmsClient"/> itself can't serve (its
 /// every call needs the session token this flow is how you get).
 /// </summary>
 public sealed class PairingClient : IDisposable

@@ -1,7 +1,7 @@
 namespace PmsCollector.Core.Upload;
 
 /// <summary>
-/// The RunCommand kinds the server speaks (RunCommandResponse.Kind). Of these only "continue" and
+/// The RunCommand kinds the server speaks (RunCommand.Kind). Of these only "continue" and
 /// "stop" exist today; "retry" is consumed already and simply never fires.
 /// </summary>
 public static class RunCommandKinds

@@ -1,7 +1,7 @@
 namespace PmsCollector.Core.Upload;
 
 /// <summary>
-/// RunEnding.EndingKind. "refused" is a 403 answer body rather than a sent ending; the others are
+/// RunEnding.Kind. "refused" is a 403 answer body rather than a sent ending; the others are
 /// the five a body may carry and the server validates at parse.
 /// </summary>
 public static class RunEndingKinds

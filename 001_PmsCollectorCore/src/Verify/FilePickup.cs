@@ -11,7 +11,7 @@ namespace PmsCollector.Core.Verify;
 /// </summary>
 public static class FilePickup
 {
-    /// <param name="exportFolder">The bundle's <c>export\</c> folder — where the files are copied to.</param>
+    /// <param name="exportFolder">The bundle's <c>export\</c> folder, one base the recipe's output location may name; the files are copied to <paramref name="outFolder"/>.</param>
     /// <param name="since">Only a file written after the attempt started counts, so an older MARG-Reports dump cannot be mistaken for this run's output.</param>
     public static PickupResult Collect(
         ReportRecipe recipe, string? margDirectory, string? exportFolder,

@@ -1,6 +1,6 @@
 namespace PmsCollector.Core.Verify;
 
-/// <summary>The pulled screenshots plus what was said when the pickup
+/// <summary>The collected export files plus what was said when the pickup
 /// finished.</summary>
 public sealed record PickupResult(
     bool Ok, IReadOnlyList<string> Files, int? Rows, string? Note, string? Failure = null,

@@ -3,7 +3,7 @@ using PmsCollector.Core.Upload;
 namespace PmsCollector.Engine;
 
 /// <summary>
-/// 実行結果のまとめ（結果＋生成ファイル）を表わす。
+/// What one export run came to: its outcome and the files it wrote.
 /// </summary>
 public sealed record ExportResult(
     ReportOutcome Outcome,
@@ -20,7 +20,7 @@ public sealed record ExportResult(
     public IReadOnlyList<string> OutputFiles { get; init; } = OutputFiles;
 
     /// <summary>
-    /// 送信試行回数。
+    /// How many attempts the export made.
     /// </summary>
     public int AttemptsMade { get; init; } = AttemptsMade;
 

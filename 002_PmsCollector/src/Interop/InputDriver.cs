@@ -180,7 +180,7 @@ public sealed class InputDriver
     }
 
     /// <summary>
-    /// Designed text into the control that already holds focus — no click, so it
+    /// Types text into the control that already holds focus — no click, so it
     /// cannot move focus away from the lookup window.
     /// </summary>
     public void TypeTextAtFocus(string text, bool overtype = false)

@@ -5,8 +5,7 @@ using System.Runtime.Versioning;
 namespace PmsCollector.Interop;
 
 /// <summary>
-/// Whole-screen capture. The Python collector sent keystrokes only — it never saw the
-/// result — so screen capture is an addition the reimplementation makes.
+/// Whole-screen capture.
 /// </summary>
 [SupportedOSPlatform("windows6.1")]
 public static class ScreenCapture

@@ -4,10 +4,10 @@ using System.Runtime.InteropServices;
 
 namespace PmsCollector.Vision;
 
-/// <summary>Bitmap から切り出したフルサイズの輝度バッファ（1画素1バイト）。</summary>
+/// <summary>A full-size luma buffer taken from a Bitmap (one byte a pixel).</summary>
 public sealed record LumaFrame(byte[] Pixels, int Width, int Height);
 
-/// <summary>Bitmap から <see cref="LumaFrame"/>（行単位バルクコピー、GetPixelループ回避）を作る。</summary>
+/// <summary>Makes a <see cref="LumaFrame"/> from a Bitmap (a bulk copy a row, no GetPixel loop).</summary>
 public static class Luma
 {
     public static LumaFrame FromBitmap(Bitmap bitmap)
@@ -31,7 +31,7 @@ public static class Luma
                 for (int x = 0; x < w; x++)
                 {
                     int o = x * 4;                  // BGRA
-                    // 輝度 = 0.299 R + 0.587 G + 0.114 B（整数近似）
+                    // luma = 0.299 R + 0.587 G + 0.114 B (integer approximation)
                     pixels[dst + x] = (byte)((row[o + 2] * 299 + row[o + 1] * 587 + row[o] * 114) / 1000);
                 }
             }

@@ -1,13 +1,13 @@
 namespace PmsCollector.Vision;
 
 /// <summary>
-/// 画面座標の矩形から輝度バッファを切り出す。
+/// Takes a luma buffer out of a rectangle in screen coordinates.
 /// </summary>
 public static class RegionProbe
 {
     /// <summary>
-    /// 矩形が画面外に少しでもはみ出す、または0未満を含む場合は null を返す。
-    /// 部分切り出しはしない。
+    /// Null when the rectangle reaches past the screen at all, or has a negative coordinate;
+    /// there is no partial cut.
     /// </summary>
     public static byte[]? Extract(Bitmap screen, Rectangle rect)
     {
@@ -23,7 +23,7 @@ public static class RegionProbe
             {
                 // GetPixel is slow per call, so this is only suited to small regions.
                 var c = screen.GetPixel(rect.X + x, rect.Y + y);
-                // 輝度 = 0.299 R + 0.587 G + 0.114 B（整数近似、LumaFrame と同じ）
+                // luma = 0.299 R + 0.587 G + 0.114 B (integer approximation, as in LumaFrame)
                 pixels[y * rect.Width + x] = (byte)((c.R * 299 + c.G * 587 + c.B * 114) / 1000);
             }
         }

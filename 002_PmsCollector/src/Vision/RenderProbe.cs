@@ -3,7 +3,7 @@ using PmsCollector.Core.Recipes;
 namespace PmsCollector.Vision;
 
 /// <summary>
-/// Bitmap 左上の領域を輝度バッファに変換して HomeScreenProbe.Measure に渡す。
+/// Turns the Bitmap's top-left region into a luma buffer and hands it to HomeScreenProbe.Measure.
 /// </summary>
 public static class RenderProbe
 {

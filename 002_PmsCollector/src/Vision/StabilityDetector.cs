@@ -11,13 +11,13 @@ namespace PmsCollector.Vision;
 public static class StabilityDetector
 {
     private const int PollIntervalMs = 120;
-    private const double PlateauSpread = 0.004;     // 収束判定（max-min < 0.4%）
-    // changed の感度は、紙の伸び1クリック（~3-5%のセル変化）を取りこぼさない側に置く（0.5%）。
-    // バナー出現・紙送りの検知には十分な感度。
+    private const double PlateauSpread = 0.004;     // plateau test (max-min < 0.4%)
+    // The change threshold (0.5%) errs on the side of never missing one click's growth of the
+    // page (~3-5% of a cell changing); that is sensitive enough for a banner or a page feed.
     private const double ChangeThreshold = 0.005;
     private const int ChangeTilesX = 8;
     private const int ChangeTilesY = 8;
-    private const int PlateauWindow = 3;            // プラトー窓は3サンプル
+    private const int PlateauWindow = 3;            // the plateau window is 3 samples
     /// <summary>
     /// The top 6% and bottom 10% of each frame are excluded from every diff here.
     /// </summary>

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using PmsCollector.Interop;
 
 namespace PmsCollector.Interop;
 

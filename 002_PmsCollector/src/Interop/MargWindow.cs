@@ -235,7 +235,7 @@ public sealed class MargWindow
             var target = FindRunning()?.Handle ?? Handle;
             Win32.EnumWindows((hwnd, _) =>
             {
-                _ = Win32.GetWindowThreadProcessId(hwnd, out var pid);
+                Win32.GetWindowThreadProcessId(hwnd, out var pid);
                 // EnumWindows visits top-level windows only, so child controls of MARG never
                 // appear in this list.
                 if ((int)pid != ProcessId || !Win32.IsWindowVisible(hwnd))

@@ -7,7 +7,7 @@ namespace PmsCollector.Print;
 /// Only the handful of calls we actually use are bound, with primitive argument
 /// types so the surface is straightforward to marshal.
 /// </summary>
-internal static partial class PdfiumNative
+internal static class PdfiumNative
 {
     /// <summary>
     /// Resolved by the platform's native library search, so a pdfium binary must ship beside the

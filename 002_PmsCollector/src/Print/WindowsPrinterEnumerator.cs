@@ -10,7 +10,7 @@ namespace PmsCollector.Print;
 /// Lists the local and connected printer queues of this machine, with driver, port,
 /// default flag, whether the queue takes raw payloads, and its default paper.
 /// </summary>
-internal sealed partial class WindowsPrinterEnumerator : IPrinterSource
+internal sealed class WindowsPrinterEnumerator : IPrinterSource
 {
     /// <summary>Driver or queue names of dot-matrix and text-only printers, which take raw payloads.</summary>
     private static readonly Regex DmpRegex = new(@"\b(LX|FX|LQ|DFX)[- ]?\d|dot[ -]?matrix|9[ -]?pin|24[ -]?pin|generic\s*/\s*text",

@@ -9,7 +9,7 @@ using Xunit;
 namespace PmsCollector.Tests;
 
 /// <summary>
-/// Stage C against a loopback ingest API: redeem, presign, PUT, manifest, and what a resumed
+/// The upload engine against a loopback ingest API: redeem, presign, PUT, manifest, and what a resumed
 /// run skips. Presigned URLs point at a second port, a foreign origin, except the first file's.
 /// </summary>
 public sealed class UploadPlannerTests : IDisposable

@@ -2,10 +2,6 @@ namespace PmsCollector.Core.Recipes;
 
 /// <summary>
 /// <c>recipes/frames.json</c> — captured anchors.
-///
-/// <para>
-/// (recipes/schema.md)
-/// </para>
 /// </summary>
 public sealed class FramesFile
 {

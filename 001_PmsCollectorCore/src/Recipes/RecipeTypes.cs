@@ -4,9 +4,6 @@ using System.Text.Json.Serialization;
 
 /// <summary>
 /// What a step does.
-/// <para>
-/// (recipes/schema.md)
-/// </para>
 /// </summary>
 public static class RecipeActions
 {
@@ -33,9 +30,6 @@ public static class RecipeActions
 
 /// <summary>
 /// <c>recipes/reports.json</c>.
-/// <para>
-/// (recipes/schema.md)
-/// </para>
 /// </summary>
 public sealed class RecipeSetFile
 {
@@ -177,9 +171,6 @@ public sealed class TailFormat
 
 /// <summary>
 /// <c>recipes/export-tail.json</c>.
-/// <para>
-/// (recipes/schema.md)
-/// </para>
 /// </summary>
 public sealed class ExportTailFile
 {

@@ -16,7 +16,7 @@ public enum LiftOutcome
     PolicyManaged,
 
     /// <summary>
-    /// The lift was attempted but the probe still does not open the file after it, which
+    /// The lift was attempted but the probe still finds the file blocked after every rung, which
     /// means the value written did not survive Office's own policy re-imposition on this
     /// machine, and the block therefore cannot be cleared for this profile on this machine.
     /// </summary>
